@@ -1,0 +1,167 @@
+using Box.Backstage.Services;
+using Box.Backstage.Utils;
+using Box.FileSharing;
+using Box.GlobalLibrary;
+using System;
+using System.Net;
+using System.Threading;
+using System.Timers;
+
+namespace Box.Backstage.Managers
+{
+    /// <summary>
+    /// We should use EventsManager. It encapsulates Event operation, like about event subscribe and cancel.
+    /// </summary>
+    class EventsManager
+    {
+        private const int MinRecoveryTimeInterval = 1;
+        private const int MaxRecoveryTimeInterval = 60;
+        
+        /// <summary>
+        /// Timer used for recovery after failure.
+        /// </summary>
+        private System.Timers.Timer _recoveryTimer;
+        
+        /// <summary>
+        /// Active web request for pending events.
+        /// </summary>
+        private HttpWebRequest _pendingEventsWebRequest;
+
+        /// <summary>
+        /// Next recovery interval
+        /// </summary>
+        private int _nextRecoveryTimeInterval;
+
+        /// <summary>
+        /// True if long poll cancel requested and it is in progress of being canceled
+        /// </summary>
+        public bool CancelInProgress;
+
+        public EventHandler EventsReceived;
+
+        public EventsManager()
+        {
+            CancelInProgress = false;
+            _nextRecoveryTimeInterval = MinRecoveryTimeInterval;
+
+            SubscribeUnsubscribeForEvents();
+            LoginViewManager.UserLoggedIn += (s, e) => SubscribeUnsubscribeForEvents();
+            LoginViewManager.UserLoggedOut += (s, e) => SubscribeUnsubscribeForEvents();
+            FileViewManager.DocumentChanged += (s, e) => SubscribeUnsubscribeForEvents();
+            FileViewManager.FileTransferCompleted += (s, e) => SubscribeUnsubscribeForEvents();
+        }
+
+        private void SubscribeUnsubscribeForEvents()
+        {
+            if (LoginViewManager.UserIsAuthenticated() && FileViewManager.ActiveDocumentIsBoxFile)
+            {
+                Logging.LogInfo("SubscribeUnsubscribeForEvents Subscribe for events");
+                ThreadPool.QueueUserWorkItem((state) =>
+                {
+                    try
+                    {
+                        EventOptions eventOptions = ClientService.EventOptions().ResponseObject;
+
+                        if (eventOptions.Entries.Length > 0)
+                        {
+                            CancelExistingLongPoll();
+
+                            string url = eventOptions.Entries[0].Url;
+                            _pendingEventsWebRequest = (HttpWebRequest)WebRequest.Create(url);
+
+                            _pendingEventsWebRequest.BeginGetResponse(new AsyncCallback(RespCallback), this);
+                        }
+                        else 
+                        {
+                            Logging.LogError("Didn't get expected response");
+                            StartRecoveryTimer();
+
+                        } 
+                    }
+                    catch (Exception ex)
+                    {
+                        Logging.LogException(ex, Logging.GetModuleAndMethodName());
+                        StartRecoveryTimer();
+                    }
+                });
+            }
+            else
+            {
+                Logging.LogInfo("SubscribeUnsubscribeForEvents User is not logged in or current document is not a box file");
+                CancelExistingLongPoll(); 
+            }
+        }
+
+        /// <summary>
+        /// Cancel existing long poll requests
+        /// </summary>
+        public void CancelExistingLongPoll()
+        {
+            CancelInProgress = true;
+            _nextRecoveryTimeInterval = MinRecoveryTimeInterval;
+
+            if (_pendingEventsWebRequest != null)
+            {
+                _pendingEventsWebRequest.Abort();
+                _pendingEventsWebRequest = null;
+            }
+
+            if (_recoveryTimer != null)
+            {
+                _recoveryTimer.Close();
+                _recoveryTimer = null;
+            }
+
+            CancelInProgress = false;
+        }
+
+        private void StartRecoveryTimer()
+        {
+            _recoveryTimer = new System.Timers.Timer(_nextRecoveryTimeInterval);
+            _recoveryTimer.Elapsed += new ElapsedEventHandler(RecoveryTimer_Elapsed);
+            _recoveryTimer.Start();
+
+            _nextRecoveryTimeInterval *= 2;
+            if (_nextRecoveryTimeInterval > MaxRecoveryTimeInterval)
+            {
+                _nextRecoveryTimeInterval = MaxRecoveryTimeInterval;
+            } 
+        }
+
+        private void RecoveryTimer_Elapsed(Object sender, ElapsedEventArgs e)
+        {
+            _recoveryTimer.Stop();
+            _recoveryTimer = null;
+            SubscribeUnsubscribeForEvents();
+        }
+
+        private void GetEvents()
+        {
+           CommonFunctions.FireEvent(this, EventsReceived);
+        }
+
+        private static void RespCallback(IAsyncResult asynchronousResult)
+        {
+            try
+            {
+                EventsManager eventsManager = (EventsManager)asynchronousResult.AsyncState;
+                if (eventsManager.CancelInProgress == false)
+                {
+                    // Subscribe for next event
+                    eventsManager.SubscribeUnsubscribeForEvents();
+
+                    // Get events
+                    eventsManager.GetEvents();
+                }
+            }
+            catch (WebException ex)
+            {
+                Logging.LogException(ex, Logging.GetModuleAndMethodName());
+            }
+        }
+
+        private static BoxClientService ClientService { get { return ServiceLocator.Instance.GetService<BoxClientService>(); } }
+        private static LoginViewManager LoginViewManager { get { return ServiceLocator.Instance.GetService<LoginViewManager>(); } }
+        private static FileViewManager FileViewManager { get { return ServiceLocator.Instance.GetService<FileViewManager>(); } }
+    }
+}
