@@ -347,7 +347,7 @@ namespace Box.Backstage.Utils
             catch (SemaphoreFullException) { } // previously release would throw an exception, made this adaption to retain compatibility
         }
 
-        public static int Max(IEnumerable<int> values)
+        public static int Max(params int[] values)
         {
             return System.Linq.Enumerable.Max(values);
         }

@@ -5,7 +5,6 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Forms;
 using Box.Backstage.Forms;
-using Box.Backstage.Properties;
 using Box.Backstage.Services;
 using Box.Backstage.Utils;
 using Box.FileSharing;

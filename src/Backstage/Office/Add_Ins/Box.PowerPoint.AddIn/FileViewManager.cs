@@ -59,7 +59,7 @@ namespace Box.Backstage.Managers
             
             if (eventArgs.IsShare)
             {
-                ShareViewManager.GetSharedLink(eventArgs.File);
+                ShareViewManager.GetSharedLink(eventArgs.File, BoxSharedLinkAccessType.None);
             }
         }
 
@@ -158,7 +158,7 @@ namespace Box.Backstage.Managers
                     var progress = new BoxProgress();
                     var cancellationTokenSource = new CancellationTokenSource();
 
-                    var window = new ProgressWindow(progress, cancellationTokenSource, resource.Name);
+                    var window = new ProgressWindow(progress, cancellationTokenSource, resource.Name, true);
 
                     if (SwitchToOpenFile(fullFileName))
                     {
