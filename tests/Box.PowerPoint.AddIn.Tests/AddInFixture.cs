@@ -1,0 +1,191 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using PowerPointHost;
+using Xunit;
+
+namespace Box.PowerPoint.AddIn.Tests
+{
+    /// <summary>
+    /// Starts, once for the test process, the Box service stand-in on free loopback ports with a fresh data folder,
+    /// and the stand-in PowerPoint with the add-in loaded on a presentation, with a fresh application-data folder.
+    /// </summary>
+    public sealed class AddInFixture : IDisposable
+    {
+        public BoxService.BoxServer Service { get; }
+        public PowerPointWindow Window { get; private set; }
+        public string Folder { get; }
+        public string Presentation { get; }
+
+        public AddInFixture()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "box-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "appdata"));
+            Environment.SetEnvironmentVariable("BOX_LOG_FILE", Path.Combine(Folder, "box.log"));
+            Environment.SetEnvironmentVariable("MONO_BROWSER_ENGINE", "webkit");
+            Service = new BoxService.BoxServer(0, 0, Path.Combine(Folder, "service"));
+            Service.Start();
+            Environment.SetEnvironmentVariable("BOX_SERVICE_URL", Service.BaseUrl);
+            Presentation = Path.Combine(Folder, "Quarterly.pptx");
+            File.WriteAllText(Presentation, "slide one");
+
+            Exception error = null;
+            var ready = new ManualResetEventSlim();
+            var ui = new Thread(() =>
+            {
+                try
+                {
+                    Window = new PowerPointWindow { ShowErrors = false };
+                    Window.Show();
+                    AddInLoader.Load(Window, typeof(ThisAddIn).Assembly);
+                    Window.OpenPresentation(Presentation);
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+                ready.Set();
+                if (error == null)
+                {
+                    System.Windows.Forms.Application.Run(Window);
+                }
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            ready.Wait();
+            if (error != null)
+            {
+                throw error;
+            }
+        }
+
+        /// <summary>The ribbon control as rendered now.</summary>
+        public RibbonItem Item(string id)
+        {
+            Window.RefreshRibbon();
+            return Window.GetItem(id);
+        }
+
+        /// <summary>Clicks a ribbon control; the click returns when its callback (and any dialog it shows) is done.</summary>
+        public void Click(string id)
+        {
+            Window.RefreshRibbon();
+            Window.ClickControl(id);
+        }
+
+        public bool SignedIn => Item("SignIn").Shown == false && Item("OpenFromBox").Shown;
+
+        /// <summary>Signs in through the Sign in button as the account the service has signed in on the web.</summary>
+        public void SignIn(string login = "alice@example.com")
+        {
+            if (SignedIn && Item("UserLogin").Label == login)
+            {
+                return;
+            }
+            if (SignedIn)
+            {
+                Click("SignOut");
+            }
+            Service.WebLogin = login;
+            Click("SignIn");
+            Assert.True(WaitFor(() => SignedIn), "sign-in did not complete");
+        }
+
+        /// <summary>
+        /// Answers the next dialog of that name from a background thread: fills it, then clicks the button, on the dialog's own thread.
+        /// The returned task ends with the dialog's text once answered.
+        /// </summary>
+        public System.Threading.Tasks.Task<string> Answer(string formName, string buttonName, Action<Form> fill = null, int timeoutMs = 20000)
+        {
+            return System.Threading.Tasks.Task.Run(() =>
+            {
+                var end = DateTime.Now.AddMilliseconds(timeoutMs);
+                while (DateTime.Now < end)
+                {
+                    Form form = null;
+                    try
+                    {
+                        form = System.Windows.Forms.Application.OpenForms.Cast<Form>()
+                            .FirstOrDefault(f => f.Name == formName && f.Visible && f.IsHandleCreated);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // the list changed while it was read
+                    }
+                    if (form != null)
+                    {
+                        return (string)form.Invoke(new Func<string>(() =>
+                        {
+                            fill?.Invoke(form);
+                            var text = string.Join("\n", Texts(form));
+                            ((Button)form.Controls.Find(buttonName, true).First()).PerformClick();
+                            return text;
+                        }));
+                    }
+                    Thread.Sleep(50);
+                }
+                return null;
+            });
+        }
+
+        private static System.Collections.Generic.IEnumerable<string> Texts(Control control)
+        {
+            yield return control.Text;
+            foreach (Control child in control.Controls)
+            {
+                foreach (var text in Texts(child))
+                {
+                    yield return text;
+                }
+            }
+        }
+
+        public static bool WaitFor(Func<bool> condition, int timeoutMs = 20000)
+        {
+            var end = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                {
+                    return false;
+                }
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+
+        /// <summary>Calls the service's API as another user, with that user's token.</summary>
+        public string Api(string token, HttpMethod method, string path, string json = null)
+        {
+            using (var client = new HttpClient())
+            using (var request = new HttpRequestMessage(method, Service.BaseUrl + path))
+            {
+                request.Headers.Add("Authorization", "Bearer " + token);
+                if (json != null)
+                {
+                    request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+                }
+                using (var response = client.SendAsync(request).Result)
+                {
+                    return response.Content.ReadAsStringAsync().Result;
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            Service.Dispose();
+        }
+    }
+
+    [CollectionDefinition("AddIn")]
+    public class AddInCollection : ICollectionFixture<AddInFixture>
+    {
+    }
+}
