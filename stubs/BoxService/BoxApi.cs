@@ -184,7 +184,7 @@ namespace BoxService
             o["lock"] = k == null ? Null : new JObject
             {
                 ["type"] = "lock", ["id"] = k.Id, ["created_by"] = UserJson(Acc(k.UserId), false), ["created_at"] = Date(k.CreatedAt),
-                ["expires_at"] = Date(k.ExpiresAt), ["is_download_prevented"] = false
+                ["expires_at"] = Date(k.ExpiresAt), ["is_download_prevented"] = k.DownloadPrevented
             };
             o["allowed_shared_link_access_levels"] = new JArray(Allowed(owner));
             return o;
@@ -296,7 +296,7 @@ namespace BoxService
             if (l != null && l.UserId != u.Id) throw Locked();
             var expires = ParseDate(o["expires_at"], "lock.expires_at");
             if (expires <= Now) throw Bad("lock.expires_at must be a date in the future");
-            f.Lock = new Lock { Id = l?.Id ?? state.NewId(), UserId = u.Id, CreatedAt = l?.CreatedAt ?? Now, ExpiresAt = expires };
+            f.Lock = new Lock { Id = l?.Id ?? state.NewId(), UserId = u.Id, CreatedAt = l?.CreatedAt ?? Now, ExpiresAt = expires, DownloadPrevented = o["is_download_prevented"]?.Type == JTokenType.Boolean && (bool)o["is_download_prevented"] };
             if (l == null) AddEvent("LOCK_CREATE", u, f);
         }
 
@@ -318,6 +318,7 @@ namespace BoxService
 
         byte[] Download(HttpListenerContext ctx, Item f, Account u)
         {
+            if (LockedByOther(f, u) && f.Lock.DownloadPrevented) throw Denied();
             var bytes = File.ReadAllBytes(Blob(f.Versions.Last().Id));
             ctx.Response.AddHeader("Content-Disposition", "attachment; filename*=UTF-8''" + Uri.EscapeDataString(f.Name));
             AddEvent("ITEM_DOWNLOAD", u, f);

@@ -90,6 +90,7 @@ namespace BoxService
         public string Id, UserId;
         public DateTime CreatedAt;
         public DateTime? ExpiresAt;
+        public bool DownloadPrevented;
     }
 
     public class AuthCode
