@@ -848,6 +848,9 @@ namespace Box.Backstage.Managers
 
         private void SaveToFileMapAndLocalRecents(string fullFileName, BoxFile boxFile, string userId)
         {
+            // Add to local recents
+            SaveToLocalRecents(fullFileName, boxFile, userId);
+
             if (_fileMap.ContainsKey(fullFileName))
             {
                 _fileMap.Remove(fullFileName);
@@ -856,9 +859,6 @@ namespace Box.Backstage.Managers
             _fileMap.Add(fullFileName, boxFile);
 
             CommonFunctions.FireEvent(this, this.BoxFilesListChanged);
-
-            // Add to local recents
-            SaveToLocalRecents(fullFileName, boxFile, userId);
         }
 
         /// <summary>
