@@ -58,6 +58,8 @@ namespace BoxService
         public int TokenLifetime { get; set; } = 3600;
         /// <summary>Seconds a long-poll waits before answering reconnect.</summary>
         public int LongPollTimeout { get; set; } = 60;
+        /// <summary>Milliseconds each content API request waits before it is handled (a slow service); 0 by default.</summary>
+        public int ApiDelay { get; set; }
         public string BaseUrl => "http://127.0.0.1:" + ApiPort + "/";
 
         #endregion
@@ -233,6 +235,7 @@ namespace BoxService
                 Send(ctx, 200, JObject.FromObject(v));
                 return;
             }
+            if (ApiDelay > 0) Thread.Sleep(ApiDelay);
             // Read the body before taking the lock, so a slow client never holds it.
             byte[] body = method == "POST" || method == "PUT" ? ReadBody(ctx) : null;
             int status = 200;

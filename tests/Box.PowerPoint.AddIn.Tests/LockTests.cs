@@ -1,0 +1,360 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Resources;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Box.PowerPoint.AddIn.Tests
+{
+    /// <summary>Lock / Unlock: the ribbon button, auto-lock on open, auto-unlock on close, another user's lock through the events long-poll.</summary>
+    [Collection("AddIn")]
+    public class LockTests : IDisposable
+    {
+        private const string Alice = "alice@example.com", Bob = "bob@example.com";
+        private static readonly ResourceManager Strings = new ResourceManager("Box.PowerPoint.AddIn.Localization.Resources", typeof(ThisAddIn).Assembly);
+        private readonly AddInFixture _fixture;
+        private readonly string _alice, _bob;
+
+        public LockTests(AddInFixture fixture)
+        {
+            _fixture = fixture;
+            _fixture.SignIn(Alice);
+            _alice = fixture.Service.SignIn(Alice);
+            _bob = fixture.Service.SignIn(Bob);
+        }
+
+        public void Dispose()
+        {
+            _fixture.Service.ApiDelay = 0;
+            _fixture.Window.OpenPresentation(_fixture.Presentation);
+        }
+
+        [Fact]
+        public void LockUnlockLocksAndUnlocksTheFileAtTheServiceAndTheButtonFollows()
+        {
+            var id = OpenFromBox(Upload());
+            Assert.True(WaitForButton(S("RibbonLockedLabel"), S("RibbonLockedAutoLockedTooltip")), "auto lock not shown");
+
+            _fixture.Click("LockUnlock");
+            Assert.True(AddInFixture.WaitFor(() => Lock(id) == null), "not unlocked at the service");
+            Assert.True(WaitForButton(S("RibbonUnlockedLabel"), S("RibbonUnlockedTooltip")));
+
+            _fixture.Click("LockUnlock");
+            Assert.True(AddInFixture.WaitFor(() => LockedBy(id) == Alice), "not locked at the service");
+            Assert.Equal(JTokenType.Null, Lock(id)["expires_at"].Type);
+            Assert.True(WaitForButton(S("RibbonLockedLabel"), LockedTooltip(Alice)));
+        }
+
+        [Fact]
+        public void OpeningLocksForThirtyMinutesRenewsANearExpiryLockAndLeavesAnotherUsersLockAlone()
+        {
+            var free = OpenFromBox(Upload());
+            Assert.True(AddInFixture.WaitFor(() => LockedBy(free) == Alice), "not auto-locked");
+            var expires = ExpiresAt(free).Value;
+            Assert.InRange(expires, DateTime.UtcNow.AddMinutes(28), DateTime.UtcNow.AddMinutes(31));
+
+            var near = Upload();
+            SetLock(_alice, near, DateTime.UtcNow.AddMinutes(2));
+            OpenFromBox(near);
+            Assert.True(AddInFixture.WaitFor(() => ExpiresAt(near) > DateTime.UtcNow.AddMinutes(25)), "near-expiry lock not renewed");
+
+            var bobs = Upload();
+            SetLock(_bob, bobs, DateTime.UtcNow.AddMinutes(10));
+            var bobsExpiry = ExpiresAt(bobs);
+            var decided = LogCount("File is locked and the lock is not near expiry");
+            OpenFromBox(bobs);
+            Assert.True(WaitForButton(S("RibbonLockedLabel"), LockedTooltip(Bob)), "Bob's lock not shown");
+            Assert.True(AddInFixture.WaitFor(() => LogCount("File is locked and the lock is not near expiry") > decided));
+            Assert.Equal(Bob, LockedBy(bobs));
+            Assert.Equal(bobsExpiry, ExpiresAt(bobs));
+        }
+
+        [Fact]
+        public void ClosingUnlocksTheAutoLockAndCancellingTheUnlockingWindowKeepsThePresentationOpenAndLocked()
+        {
+            var quick = OpenFromBox(Upload());
+            Assert.True(WaitForButton(S("RibbonLockedLabel"), S("RibbonLockedAutoLockedTooltip")));
+            Assert.True(Close(), "close cancelled");
+            Assert.True(AddInFixture.WaitFor(() => Lock(quick) == null), "not unlocked on close");
+
+            var slow = OpenFromBox(Upload());
+            var name = Name(slow);
+            Assert.True(WaitForButton(S("RibbonLockedLabel"), S("RibbonLockedAutoLockedTooltip")));
+            var expires = ExpiresAt(slow);
+            _fixture.Service.ApiDelay = 10000;
+            var unlocking = _fixture.Answer("UnlockingMessageBox", "UnlockingExitWithoutUnlockingButton");
+            Assert.False(Close(), "close not cancelled");
+            _fixture.Service.ApiDelay = 0;
+
+            Assert.Contains(string.Format(S("Unlocking"), name), unlocking.Result);
+            Assert.EndsWith(Path.Combine(slow, name), _fixture.Window.Application.ActivePresentation.FullName);
+            Assert.True(AddInFixture.WaitFor(() => LockedBy(slow) == Alice && ExpiresAt(slow) > expires), "not locked again");
+        }
+
+        [Fact]
+        public void AnotherUsersLockAndUnlockReachTheRibbonThroughTheEventsLongPoll()
+        {
+            var id = OpenFromBox(Upload());
+            var path = _fixture.Window.Application.ActivePresentation.FullName;
+            Assert.True(WaitForButton(S("RibbonLockedLabel"), S("RibbonLockedAutoLockedTooltip")));
+            _fixture.Click("LockUnlock");
+            Assert.True(WaitForButton(S("RibbonUnlockedLabel"), S("RibbonUnlockedTooltip")));
+            Assert.True(AddInFixture.WaitFor(LongPollPending), "not subscribed");
+
+            SetLock(_bob, id, null);
+            Assert.True(WaitForButton(S("RibbonLockedLabel"), LockedTooltip(Bob)), "Bob's lock did not reach the ribbon");
+            _fixture.Api(_bob, HttpMethod.Put, "2.0/files/" + id, "{\"lock\":null}");
+            Assert.True(WaitForButton(S("RibbonUnlockedLabel"), S("RibbonUnlockedTooltip")), "Bob's unlock did not reach the ribbon");
+
+            Assert.True(AddInFixture.WaitFor(LongPollPending));
+            _fixture.Window.OpenPresentation(_fixture.Presentation);
+            Assert.True(AddInFixture.WaitFor(() => !LongPollPending()), "long-poll kept on a non-Box document");
+            _fixture.Window.OpenPresentation(path);
+            Assert.True(AddInFixture.WaitFor(LongPollPending), "not subscribed again");
+            _fixture.Click("SignOut");
+            Assert.True(AddInFixture.WaitFor(() => !LongPollPending()), "long-poll kept when signed out");
+        }
+
+        [Fact]
+        public void LockRefusedFileGoneAndSignedOutShowTheirMessages()
+        {
+            var id = OpenFromBox(Upload());
+            Assert.True(WaitForButton(S("RibbonLockedLabel"), S("RibbonLockedAutoLockedTooltip")));
+            _fixture.Click("LockUnlock");
+            Assert.True(WaitForButton(S("RibbonUnlockedLabel"), S("RibbonUnlockedTooltip")));
+
+            // Bob locks it over a slow service: the click comes before the add-in hears of his lock
+            _fixture.Service.ApiDelay = 6000;
+            SetLock(_bob, id, null);
+            var forbidden = _fixture.Answer("BoxMessageBox", "OkButton");
+            _fixture.Click("LockUnlock");
+            _fixture.Service.ApiDelay = 0;
+            Assert.Contains(string.Format(S("ErrorLockUnlockForbidden"), S("LockActionName")), forbidden.Result);
+            Assert.True(WaitForButton(S("RibbonLockedLabel"), LockedTooltip(Bob)));
+
+            _fixture.Api(_bob, HttpMethod.Put, "2.0/files/" + id, "{\"lock\":null}");
+            Assert.True(WaitForButton(S("RibbonUnlockedLabel"), S("RibbonUnlockedTooltip")));
+            _fixture.Api(_alice, HttpMethod.Delete, "2.0/files/" + id);
+            var notFound = _fixture.Answer("BoxMessageBox", "OkButton");
+            _fixture.Click("LockUnlock");
+            Assert.Contains(string.Format(S("ErrorLockUnlockNotFound"), S("LockActionName")), notFound.Result);
+
+            // signed out at the service: the events subscription fails and is retried, Lock signs out
+            RevokeTokens(Alice);
+            var failures = LogCount("ERROR EventsManager");
+            Upload(_fixture.Service.SignIn(Alice));
+            Assert.True(AddInFixture.WaitFor(() => LogCount("ERROR EventsManager") >= failures + 3), "failing subscription not retried");
+            var signIn = _fixture.Answer("BoxMessageBox", "OkButton");
+            _fixture.Click("LockUnlock");
+            Assert.Contains(string.Format(S("ErrorLockUnlockSignIn"), S("LockActionName")), signIn.Result);
+            Assert.True(AddInFixture.WaitFor(() => _fixture.Item("SignIn").Shown), "not signed out");
+        }
+
+        #region Helpers
+
+        private static string S(string key) => Strings.GetString(key);
+
+        private string LockedTooltip(string login)
+        {
+            var account = _fixture.Service.Accounts.Users.First(u => u.Login == login);
+            return string.Format(S("RibbonLockedTooltip"), account.Name, account.Login);
+        }
+
+        /// <summary>Waits until the LockUnlock button as rendered (no forced refresh) shows this label and tooltip.</summary>
+        private bool WaitForButton(string label, string tooltip)
+        {
+            return AddInFixture.WaitFor(() =>
+            {
+                var button = _fixture.Window.GetItem("LockUnlock");
+                return button != null && button.Shown && button.Label == label && button.Screentip == tooltip && button.Image != null;
+            });
+        }
+
+        /// <summary>Uploads a new presentation with a unique name into Alice's root; returns its id.</summary>
+        private string Upload(string token = null)
+        {
+            var name = "Lock-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".pptx";
+            using (var client = new HttpClient())
+            using (var content = new MultipartFormDataContent())
+            {
+                client.DefaultRequestHeaders.Add("Authorization", "Bearer " + (token ?? _alice));
+                content.Add(new StringContent("{\"name\":\"" + name + "\",\"parent\":{\"id\":\"0\"}}"), "attributes");
+                content.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes("slides of " + name)), "file", name);
+                var answer = client.PostAsync(_fixture.Service.BaseUrl + "api/2.0/files/content", content).Result;
+                Assert.True(answer.IsSuccessStatusCode, "upload failed");
+                return (string)JObject.Parse(answer.Content.ReadAsStringAsync().Result)["entries"][0]["id"];
+            }
+        }
+
+        /// <summary>
+        /// Opens the file (in Alice's root) through Open from Box and the file picker; returns its id. Opens it again when it
+        /// came up untracked: the picker's settings save reloads the local recents on the watcher's thread, which can drop
+        /// the entry the download just added (a race of Open from Box, reported).
+        /// </summary>
+        private string OpenFromBox(string id)
+        {
+            var name = Name(id);
+            for (var attempt = 0; attempt < 3; attempt++)
+            {
+                var picked = Pick(name);
+                _fixture.Click("OpenFromBox");
+                Assert.True(picked.Result == null, picked.Result);
+                Assert.True(AddInFixture.WaitFor(() => ActivePath()?.EndsWith(Path.Combine(id, name)) == true), name + " not opened");
+                if (AddInFixture.WaitFor(() => _fixture.Item("LockUnlock").Visible, 10000))
+                {
+                    return id;
+                }
+                Close();
+            }
+            throw new Xunit.Sdk.XunitException(name + " opened but not tracked as a Box file");
+        }
+
+        /// <summary>Picks the file in the open picker (going home until it is listed); the task ends with null, or what went wrong.</summary>
+        private Task<string> Pick(string name)
+        {
+            return Task.Run(() =>
+            {
+                var end = DateTime.Now.AddSeconds(30);
+                var home = DateTime.MinValue;
+                Form form = null;
+                while (DateTime.Now < end)
+                {
+                    form = OpenForm("FilePickerOpenForm");
+                    if (form != null && (bool)form.Invoke(new Func<bool>(() =>
+                        {
+                            var item = ((ListView)form.Controls.Find("ItemListView", true).First()).Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == name);
+                            if (item == null)
+                            {
+                                if (DateTime.Now > home.AddSeconds(3))
+                                {
+                                    home = DateTime.Now;
+                                    ((Button)form.Controls.Find("HomeButton", true).First()).PerformClick();
+                                }
+                                return false;
+                            }
+                            item.Selected = true;
+                            ((Button)form.Controls.Find("openButton", true).First()).PerformClick();
+                            return true;
+                        })))
+                    {
+                        return null;
+                    }
+                    Thread.Sleep(100);
+                }
+                if (form == null)
+                {
+                    return "no file picker";
+                }
+                return (string)form.Invoke(new Func<string>(() =>
+                {
+                    var listed = string.Join(", ", ((ListView)form.Controls.Find("ItemListView", true).First()).Items.Cast<ListViewItem>().Select(i => i.Text));
+                    ((Button)form.Controls.Find("cancelButton", true).First()).PerformClick();
+                    return name + " not listed in the picker: " + listed;
+                }));
+            });
+        }
+
+        private string ActivePath()
+        {
+            try
+            {
+                return _fixture.Window.Application.ActivePresentation.FullName;
+            }
+            catch (System.Runtime.InteropServices.COMException)
+            {
+                return null;
+            }
+        }
+
+        private static Form OpenForm(string name)
+        {
+            try
+            {
+                return System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == name && f.Visible && f.IsHandleCreated);
+            }
+            catch (InvalidOperationException)
+            {
+                return null;
+            }
+        }
+
+        private bool Close()
+        {
+            var close = Task.Run(() => _fixture.Window.ClosePresentation());
+            Assert.True(close.Wait(60000), "closing hung");
+            return close.Result;
+        }
+
+        private string Name(string id) => (string)JObject.Parse(_fixture.Api(_alice, HttpMethod.Get, "2.0/files/" + id))["name"];
+
+        private JObject Lock(string id) => JObject.Parse(_fixture.Api(_alice, HttpMethod.Get, "2.0/files/" + id))["lock"] as JObject;
+
+        private string LockedBy(string id) => (string)Lock(id)?["created_by"]?["login"];
+
+        private DateTime? ExpiresAt(string id)
+        {
+            var value = Lock(id)?["expires_at"];
+            return value == null || value.Type == JTokenType.Null ? (DateTime?)null : value.ToObject<DateTime>().ToUniversalTime();
+        }
+
+        private void SetLock(string token, string id, DateTime? expires)
+        {
+            var at = expires.HasValue ? "\"" + expires.Value.ToString("yyyy-MM-dd'T'HH:mm:ss") + "+00:00\"" : "null";
+            _fixture.Api(token, HttpMethod.Put, "2.0/files/" + id, "{\"lock\":{\"type\":\"lock\",\"expires_at\":" + at + ",\"is_download_prevented\":false}}");
+        }
+
+        /// <summary>True while the add-in holds a long-poll request open on the service's long-poll port.</summary>
+        private bool LongPollPending()
+        {
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                .Any(c => c.RemoteEndPoint.Port == _fixture.Service.LongPollPort && c.State == TcpState.Established);
+        }
+
+        private int LogCount(string text)
+        {
+            using (var stream = new FileStream(Path.Combine(_fixture.Folder, "box.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (var reader = new StreamReader(stream))
+            {
+                var log = reader.ReadToEnd();
+                return (log.Length - log.Replace(text, "").Length) / text.Length;
+            }
+        }
+
+        /// <summary>Revokes at the service every live token of the user (as the user does on the web), the add-in's included.</summary>
+        private void RevokeTokens(string login)
+        {
+            var userId = _fixture.Service.Accounts.Users.First(u => u.Login == login).Id;
+            System.Collections.Generic.List<BoxService.Token> tokens = null;
+            Assert.True(AddInFixture.WaitFor(() =>
+            {
+                try
+                {
+                    tokens = BoxService.BoxState.Load(Path.Combine(_fixture.Service.DataFolder, "state.json")).Tokens;
+                    return tokens.Any(t => t.UserId == userId);
+                }
+                catch (Exception e) when (e is IOException || e is Newtonsoft.Json.JsonException)
+                {
+                    return false; // the service was saving it
+                }
+            }));
+            using (var client = new HttpClient())
+            {
+                foreach (var token in tokens.Where(t => t.UserId == userId && !t.Revoked))
+                {
+                    client.PostAsync(_fixture.Service.BaseUrl + "oauth2/revoke", new FormUrlEncodedContent(new[]
+                    {
+                        new System.Collections.Generic.KeyValuePair<string, string>("token", token.Access)
+                    })).Result.Dispose();
+                }
+            }
+        }
+
+        #endregion
+    }
+}
