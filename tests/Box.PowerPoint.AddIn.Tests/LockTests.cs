@@ -39,16 +39,16 @@ namespace Box.PowerPoint.AddIn.Tests
         public void LockUnlockLocksAndUnlocksTheFileAtTheServiceAndTheButtonFollows()
         {
             var id = OpenFromBox(Upload());
-            Assert.True(WaitForButton(S("RibbonLockedLabel"), S("RibbonLockedAutoLockedTooltip")), "auto lock not shown");
+            Assert.True(ShowsLocked(AutoLocked), "auto lock not shown");
 
             _fixture.Click("LockUnlock");
             Assert.True(AddInFixture.WaitFor(() => Lock(id) == null), "not unlocked at the service");
-            Assert.True(WaitForButton(S("RibbonUnlockedLabel"), S("RibbonUnlockedTooltip")));
+            Assert.True(ShowsUnlocked());
 
             _fixture.Click("LockUnlock");
             Assert.True(AddInFixture.WaitFor(() => LockedBy(id) == Alice), "not locked at the service");
             Assert.Equal(JTokenType.Null, Lock(id)["expires_at"].Type);
-            Assert.True(WaitForButton(S("RibbonLockedLabel"), LockedTooltip(Alice)));
+            Assert.True(ShowsLocked(LockedTooltip(Alice)));
         }
 
         [Fact]
@@ -69,7 +69,7 @@ namespace Box.PowerPoint.AddIn.Tests
             var bobsExpiry = ExpiresAt(bobs);
             var decided = LogCount("File is locked and the lock is not near expiry");
             OpenFromBox(bobs);
-            Assert.True(WaitForButton(S("RibbonLockedLabel"), LockedTooltip(Bob)), "Bob's lock not shown");
+            Assert.True(ShowsLocked(LockedTooltip(Bob)), "Bob's lock not shown");
             Assert.True(AddInFixture.WaitFor(() => LogCount("File is locked and the lock is not near expiry") > decided));
             Assert.Equal(Bob, LockedBy(bobs));
             Assert.Equal(bobsExpiry, ExpiresAt(bobs));
@@ -79,13 +79,13 @@ namespace Box.PowerPoint.AddIn.Tests
         public void ClosingUnlocksTheAutoLockAndCancellingTheUnlockingWindowKeepsThePresentationOpenAndLocked()
         {
             var quick = OpenFromBox(Upload());
-            Assert.True(WaitForButton(S("RibbonLockedLabel"), S("RibbonLockedAutoLockedTooltip")));
+            Assert.True(ShowsLocked(AutoLocked));
             Assert.True(Close(), "close cancelled");
             Assert.True(AddInFixture.WaitFor(() => Lock(quick) == null), "not unlocked on close");
 
             var slow = OpenFromBox(Upload());
             var name = Name(slow);
-            Assert.True(WaitForButton(S("RibbonLockedLabel"), S("RibbonLockedAutoLockedTooltip")));
+            Assert.True(ShowsLocked(AutoLocked));
             var expires = ExpiresAt(slow);
             _fixture.Service.ApiDelay = 10000;
             var unlocking = _fixture.Answer("UnlockingMessageBox", "UnlockingExitWithoutUnlockingButton");
@@ -102,15 +102,15 @@ namespace Box.PowerPoint.AddIn.Tests
         {
             var id = OpenFromBox(Upload());
             var path = _fixture.Window.Application.ActivePresentation.FullName;
-            Assert.True(WaitForButton(S("RibbonLockedLabel"), S("RibbonLockedAutoLockedTooltip")));
+            Assert.True(ShowsLocked(AutoLocked));
             _fixture.Click("LockUnlock");
-            Assert.True(WaitForButton(S("RibbonUnlockedLabel"), S("RibbonUnlockedTooltip")));
+            Assert.True(ShowsUnlocked());
             Assert.True(AddInFixture.WaitFor(LongPollPending), "not subscribed");
 
             SetLock(_bob, id, null);
-            Assert.True(WaitForButton(S("RibbonLockedLabel"), LockedTooltip(Bob)), "Bob's lock did not reach the ribbon");
-            _fixture.Api(_bob, HttpMethod.Put, "2.0/files/" + id, "{\"lock\":null}");
-            Assert.True(WaitForButton(S("RibbonUnlockedLabel"), S("RibbonUnlockedTooltip")), "Bob's unlock did not reach the ribbon");
+            Assert.True(ShowsLocked(LockedTooltip(Bob)), "Bob's lock did not reach the ribbon");
+            Put(_bob, id, "null");
+            Assert.True(ShowsUnlocked(), "Bob's unlock did not reach the ribbon");
 
             Assert.True(AddInFixture.WaitFor(LongPollPending));
             _fixture.Window.OpenPresentation(_fixture.Presentation);
@@ -125,9 +125,9 @@ namespace Box.PowerPoint.AddIn.Tests
         public void LockRefusedFileGoneAndSignedOutShowTheirMessages()
         {
             var id = OpenFromBox(Upload());
-            Assert.True(WaitForButton(S("RibbonLockedLabel"), S("RibbonLockedAutoLockedTooltip")));
+            Assert.True(ShowsLocked(AutoLocked));
             _fixture.Click("LockUnlock");
-            Assert.True(WaitForButton(S("RibbonUnlockedLabel"), S("RibbonUnlockedTooltip")));
+            Assert.True(ShowsUnlocked());
 
             // Bob locks it over a slow service: the click comes before the add-in hears of his lock
             _fixture.Service.ApiDelay = 6000;
@@ -136,10 +136,10 @@ namespace Box.PowerPoint.AddIn.Tests
             _fixture.Click("LockUnlock");
             _fixture.Service.ApiDelay = 0;
             Assert.Contains(string.Format(S("ErrorLockUnlockForbidden"), S("LockActionName")), forbidden.Result);
-            Assert.True(WaitForButton(S("RibbonLockedLabel"), LockedTooltip(Bob)));
+            Assert.True(ShowsLocked(LockedTooltip(Bob)));
 
-            _fixture.Api(_bob, HttpMethod.Put, "2.0/files/" + id, "{\"lock\":null}");
-            Assert.True(WaitForButton(S("RibbonUnlockedLabel"), S("RibbonUnlockedTooltip")));
+            Put(_bob, id, "null");
+            Assert.True(ShowsUnlocked());
             _fixture.Api(_alice, HttpMethod.Delete, "2.0/files/" + id);
             var notFound = _fixture.Answer("BoxMessageBox", "OkButton");
             _fixture.Click("LockUnlock");
@@ -160,14 +160,20 @@ namespace Box.PowerPoint.AddIn.Tests
 
         private static string S(string key) => Strings.GetString(key);
 
+        private static string AutoLocked => S("RibbonLockedAutoLockedTooltip");
+
         private string LockedTooltip(string login)
         {
             var account = _fixture.Service.Accounts.Users.First(u => u.Login == login);
             return string.Format(S("RibbonLockedTooltip"), account.Name, account.Login);
         }
 
+        private bool ShowsUnlocked() => Shows(S("RibbonUnlockedLabel"), S("RibbonUnlockedTooltip"));
+
+        private bool ShowsLocked(string tooltip) => Shows(S("RibbonLockedLabel"), tooltip);
+
         /// <summary>Waits until the LockUnlock button as rendered (no forced refresh) shows this label and tooltip.</summary>
-        private bool WaitForButton(string label, string tooltip)
+        private bool Shows(string label, string tooltip)
         {
             return AddInFixture.WaitFor(() =>
             {
@@ -215,50 +221,41 @@ namespace Box.PowerPoint.AddIn.Tests
             throw new Xunit.Sdk.XunitException(name + " opened but not tracked as a Box file");
         }
 
-        /// <summary>Picks the file in the open picker (going home until it is listed); the task ends with null, or what went wrong.</summary>
+        /// <summary>Picks the file in the open picker, going home until it is listed (else cancels); ends with null or what went wrong.</summary>
         private Task<string> Pick(string name)
         {
             return Task.Run(() =>
             {
-                var end = DateTime.Now.AddSeconds(30);
                 var home = DateTime.MinValue;
-                Form form = null;
-                while (DateTime.Now < end)
+                for (var end = DateTime.Now.AddSeconds(30); DateTime.Now < end; Thread.Sleep(100))
                 {
-                    form = OpenForm("FilePickerOpenForm");
+                    var form = OpenForm("FilePickerOpenForm");
                     if (form != null && (bool)form.Invoke(new Func<bool>(() =>
+                    {
+                        var item = ((ListView)form.Controls.Find("ItemListView", true)[0]).Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == name);
+                        if (item != null)
                         {
-                            var item = ((ListView)form.Controls.Find("ItemListView", true).First()).Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == name);
-                            if (item == null)
-                            {
-                                if (DateTime.Now > home.AddSeconds(3))
-                                {
-                                    home = DateTime.Now;
-                                    ((Button)form.Controls.Find("HomeButton", true).First()).PerformClick();
-                                }
-                                return false;
-                            }
                             item.Selected = true;
-                            ((Button)form.Controls.Find("openButton", true).First()).PerformClick();
-                            return true;
-                        })))
+                            PerformClick(form, "openButton");
+                        }
+                        else if (DateTime.Now > home.AddSeconds(3))
+                        {
+                            home = DateTime.Now;
+                            PerformClick(form, "HomeButton");
+                        }
+                        return item != null;
+                    })))
                     {
                         return null;
                     }
-                    Thread.Sleep(100);
                 }
-                if (form == null)
-                {
-                    return "no file picker";
-                }
-                return (string)form.Invoke(new Func<string>(() =>
-                {
-                    var listed = string.Join(", ", ((ListView)form.Controls.Find("ItemListView", true).First()).Items.Cast<ListViewItem>().Select(i => i.Text));
-                    ((Button)form.Controls.Find("cancelButton", true).First()).PerformClick();
-                    return name + " not listed in the picker: " + listed;
-                }));
+                var open = OpenForm("FilePickerOpenForm");
+                open?.Invoke(new Action(() => PerformClick(open, "cancelButton")));
+                return name + " not picked in the file picker";
             });
         }
+
+        private static void PerformClick(Form form, string button) => ((Button)form.Controls.Find(button, true)[0]).PerformClick();
 
         private string ActivePath()
         {
@@ -306,8 +303,10 @@ namespace Box.PowerPoint.AddIn.Tests
         private void SetLock(string token, string id, DateTime? expires)
         {
             var at = expires.HasValue ? "\"" + expires.Value.ToString("yyyy-MM-dd'T'HH:mm:ss") + "+00:00\"" : "null";
-            _fixture.Api(token, HttpMethod.Put, "2.0/files/" + id, "{\"lock\":{\"type\":\"lock\",\"expires_at\":" + at + ",\"is_download_prevented\":false}}");
+            Put(token, id, "{\"type\":\"lock\",\"expires_at\":" + at + ",\"is_download_prevented\":false}");
         }
+
+        private void Put(string token, string id, string lockJson) => _fixture.Api(token, HttpMethod.Put, "2.0/files/" + id, "{\"lock\":" + lockJson + "}");
 
         /// <summary>True while the add-in holds a long-poll request open on the service's long-poll port.</summary>
         private bool LongPollPending()
@@ -318,25 +317,23 @@ namespace Box.PowerPoint.AddIn.Tests
 
         private int LogCount(string text)
         {
-            using (var stream = new FileStream(Path.Combine(_fixture.Folder, "box.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            using (var reader = new StreamReader(stream))
+            using (var log = new StreamReader(new FileStream(Path.Combine(_fixture.Folder, "box.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
-                var log = reader.ReadToEnd();
-                return (log.Length - log.Replace(text, "").Length) / text.Length;
+                return log.ReadToEnd().Split(new[] { text }, StringSplitOptions.None).Length - 1;
             }
         }
 
         /// <summary>Revokes at the service every live token of the user (as the user does on the web), the add-in's included.</summary>
         private void RevokeTokens(string login)
         {
-            var userId = _fixture.Service.Accounts.Users.First(u => u.Login == login).Id;
-            System.Collections.Generic.List<BoxService.Token> tokens = null;
+            var user = _fixture.Service.Accounts.Users.First(u => u.Login == login).Id;
+            BoxService.BoxState state = null;
             Assert.True(AddInFixture.WaitFor(() =>
             {
                 try
                 {
-                    tokens = BoxService.BoxState.Load(Path.Combine(_fixture.Service.DataFolder, "state.json")).Tokens;
-                    return tokens.Any(t => t.UserId == userId);
+                    state = BoxService.BoxState.Load(Path.Combine(_fixture.Service.DataFolder, "state.json"));
+                    return true;
                 }
                 catch (Exception e) when (e is IOException || e is Newtonsoft.Json.JsonException)
                 {
@@ -345,12 +342,10 @@ namespace Box.PowerPoint.AddIn.Tests
             }));
             using (var client = new HttpClient())
             {
-                foreach (var token in tokens.Where(t => t.UserId == userId && !t.Revoked))
+                foreach (var token in state.Tokens.Where(t => t.UserId == user && !t.Revoked))
                 {
-                    client.PostAsync(_fixture.Service.BaseUrl + "oauth2/revoke", new FormUrlEncodedContent(new[]
-                    {
-                        new System.Collections.Generic.KeyValuePair<string, string>("token", token.Access)
-                    })).Result.Dispose();
+                    var form = new StringContent("token=" + token.Access, System.Text.Encoding.UTF8, "application/x-www-form-urlencoded");
+                    client.PostAsync(_fixture.Service.BaseUrl + "oauth2/revoke", form).Result.Dispose();
                 }
             }
         }
