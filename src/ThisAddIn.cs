@@ -83,9 +83,14 @@ namespace Box.PowerPoint.AddIn
         /// </summary>
         private void Application_PresentationBeforeClose(PowerPointInterop.Presentation pres, ref bool cancel)
         {
+            ClosingDocumentSemaphore = new Semaphore(0, 1);
             if (FileLockUnlockManager.OnDocumentBeingClosed())
             {
-                ClosingDocumentSemaphore.WaitOne();
+                // the unlock's messages are shown on this thread meanwhile
+                while (!ClosingDocumentSemaphore.WaitOne(50))
+                {
+                    System.Windows.Forms.Application.DoEvents();
+                }
                 cancel = FileLockUnlockManager.UserCancelledClose;
             }
         }

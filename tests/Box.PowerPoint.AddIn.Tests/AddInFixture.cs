@@ -181,6 +181,14 @@ namespace Box.PowerPoint.AddIn.Tests
         public void Dispose()
         {
             Service.Dispose();
+            try
+            {
+                Directory.Delete(Folder, true);
+            }
+            catch (IOException)
+            {
+                // a file still in use
+            }
         }
     }
 

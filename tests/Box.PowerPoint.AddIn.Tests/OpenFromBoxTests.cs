@@ -112,6 +112,7 @@ namespace Box.PowerPoint.AddIn.Tests
         public void OpeningShowsTheServiceErrors()
         {
             Seed();
+            _fixture.Window.OpenPresentation(_fixture.Presentation);
             LockAsBob("c.pptx", ",\"is_download_prevented\":true");
             Assert.Equal(Strings.GetString("ErrorOpeningFilePermission"), OpenAndAnswer("c.pptx", () => { }));
             Assert.Equal(Strings.GetString("ErrorOpeningFileNotFound"), OpenAndAnswer("a.pptx", () => _fixture.Api(_token, HttpMethod.Delete, "2.0/files/" + Id("a.pptx"))));

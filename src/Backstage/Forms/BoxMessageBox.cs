@@ -15,7 +15,9 @@ namespace Box.Backstage.Forms
         #region Fields
 
         private readonly string _titleKey;
-        private readonly List<Button> _buttons = new List<Button>();
+        private readonly List<Tuple<string, DialogResult, string>> _buttons = new List<Tuple<string, DialogResult, string>>();
+        private readonly List<Button> _buttonControls = new List<Button>();
+        private Action _prepare;
         private System.ComponentModel.IContainer components;
         private Label MessageLabel;
         private ToolTip toolTip;
@@ -53,8 +55,6 @@ namespace Box.Backstage.Forms
         protected BoxMessageBox(string titleKey)
         {
             _titleKey = titleKey;
-            InitializeComponent();
-            Icon = CommonFunctions.GetObject("share_from_box1") as Icon;
         }
 
         #endregion
@@ -77,10 +77,19 @@ namespace Box.Backstage.Forms
         public DialogResult ShowDialogWithTitleAndInvoke(string titleKey, string key, params object[] args)
         {
             string message = CommonFunctions.GetString(key) ?? key;
-            Text = CommonFunctions.GetString(titleKey);
-            MessageLabel.Text = args != null && args.Length > 0 ? string.Format(message, args) : message;
+            string title = CommonFunctions.GetString(titleKey);
+            message = args != null && args.Length > 0 ? string.Format(message, args) : message;
             Logging.LogInfo("Showing message {0}", key);
-            LayoutControls();
+            // the controls are made and measured on the thread that shows them: the drawing library is not thread-safe
+            _prepare = () =>
+            {
+                InitializeComponent();
+                Icon = CommonFunctions.GetObject("share_from_box1") as Icon;
+                _buttons.ForEach(AddButtonControl);
+                Text = title;
+                MessageLabel.Text = message;
+                LayoutControls();
+            };
             DialogResult result = ShowModal();
             Logging.LogInfo("Message {0} answered with {1}", key, result);
             return result;
@@ -98,29 +107,34 @@ namespace Box.Backstage.Forms
         /// <param name="tooltipKey">Resource key of the tooltip, if any</param>
         protected void AddButton(string textKey, DialogResult result, string tooltipKey = null)
         {
+            _buttons.Add(Tuple.Create(textKey, result, tooltipKey));
+        }
+
+        private void AddButtonControl(Tuple<string, DialogResult, string> spec)
+        {
             var button = new Button
             {
-                Name = textKey,
-                Text = CommonFunctions.GetString(textKey),
-                DialogResult = result,
+                Name = spec.Item1,
+                Text = CommonFunctions.GetString(spec.Item1),
+                DialogResult = spec.Item2,
                 AutoSize = true,
                 MinimumSize = new Size(75, 23),
-                TabIndex = _buttons.Count + 1,
+                TabIndex = _buttonControls.Count + 1,
                 UseVisualStyleBackColor = true
             };
-            if (tooltipKey != null)
+            if (spec.Item3 != null)
             {
-                toolTip.SetToolTip(button, CommonFunctions.GetString(tooltipKey));
+                toolTip.SetToolTip(button, CommonFunctions.GetString(spec.Item3));
             }
-            if (_buttons.Count == 0)
+            if (_buttonControls.Count == 0)
             {
                 AcceptButton = button;
             }
-            if (result == DialogResult.Cancel)
+            if (spec.Item2 == DialogResult.Cancel)
             {
                 CancelButton = button;
             }
-            _buttons.Add(button);
+            _buttonControls.Add(button);
             Controls.Add(button);
         }
 
@@ -135,7 +149,7 @@ namespace Box.Backstage.Forms
             {
                 try
                 {
-                    return (DialogResult)uiForm.Invoke(new Func<DialogResult>(ShowDialog));
+                    return (DialogResult)uiForm.Invoke(new Func<DialogResult>(PrepareAndShowDialog));
                 }
                 catch (InvalidOperationException ex)
                 {
@@ -143,6 +157,15 @@ namespace Box.Backstage.Forms
                     Logging.LogException(ex, Logging.GetModuleAndMethodName());
                 }
             }
+            return PrepareAndShowDialog();
+        }
+
+        /// <summary>
+        /// Makes the controls, then shows the dialog modally on the calling thread
+        /// </summary>
+        private DialogResult PrepareAndShowDialog()
+        {
+            _prepare();
             return ShowDialog();
         }
 
@@ -173,7 +196,7 @@ namespace Box.Backstage.Forms
         {
             Size messageSize = MessageLabel.GetPreferredSize(new Size(MessageLabel.MaximumSize.Width, 0));
             int buttonsWidth = 0;
-            foreach (Button button in _buttons)
+            foreach (Button button in _buttonControls)
             {
                 button.Size = button.GetPreferredSize(Size.Empty);
                 buttonsWidth += button.Width + 6;
@@ -181,7 +204,7 @@ namespace Box.Backstage.Forms
             int width = Math.Max(Math.Max(messageSize.Width, buttonsWidth) + 24, 250);
             int top = MessageLabel.Top + messageSize.Height + 20;
             int left = width - 12 - buttonsWidth + 6;
-            foreach (Button button in _buttons)
+            foreach (Button button in _buttonControls)
             {
                 button.Location = new Point(left, top);
                 left += button.Width + 6;

@@ -106,7 +106,6 @@ namespace Box.Backstage.Forms
         #region Protected Methods
 
         /// <summary>
-        /// Shows the dialog on the calling thread: the UI thread is waiting for the unlock while the document closes.
         /// Not shown when the unlock has already ended.
         /// </summary>
         protected override DialogResult ShowModal()
@@ -114,9 +113,7 @@ namespace Box.Backstage.Forms
             if (FinalResult() == Result.Unlocked)
                 return DialogResult.OK;
 
-            DialogResult result = ShowDialog();
-            Dispose();
-            return result;
+            return base.ShowModal();
         }
 
         #endregion
