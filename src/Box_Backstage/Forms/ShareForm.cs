@@ -17,6 +17,7 @@ namespace Box.Backstage.Forms
 			AccessLevelComboBox.SelectedIndexChanged += AccessLevelComboBox_SelectedIndexChanged;
 			ShareViewManager.SharedLinkModified += (s, e) => OnShareLinkModified();
 			LoginViewManager.UserLoggedOut += (s, e) => Close();
+			Load += (s, e) => UpdateUi();
 		}
 
 		void AccessLevelComboBox_SelectedIndexChanged(object sender, EventArgs e)
