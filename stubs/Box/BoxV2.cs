@@ -134,7 +134,7 @@ namespace Box.FileSharing.Providers.V2
         /// <summary>Downloads the file's content to path, reporting percent done; a failed request throws its WebException.</summary>
         public void DownloadFile(string id, string path, CancellationToken token, IBoxProgress<int> progress)
         {
-            if (TaskScheduler.Current != TaskScheduler.Default)
+            if (SynchronizationContext.Current != null || TaskScheduler.Current != TaskScheduler.Default)
             {
                 Task.Run(() => DownloadFile(id, path, token, progress)).GetAwaiter().GetResult();
                 return;
@@ -174,7 +174,7 @@ namespace Box.FileSharing.Providers.V2
 
         private IBoxResponse<BoxFile> Upload(string relativeUrl, JObject attributes, string path, string name, CancellationToken token, IBoxProgress<int> progress)
         {
-            if (TaskScheduler.Current != TaskScheduler.Default)
+            if (SynchronizationContext.Current != null || TaskScheduler.Current != TaskScheduler.Default)
                 return Task.Run(() => Upload(relativeUrl, attributes, path, name, token, progress)).GetAwaiter().GetResult();
             token.ThrowIfCancellationRequested();
             var boundary = "----BoxUpload" + Guid.NewGuid().ToString("N");
@@ -253,8 +253,8 @@ namespace Box.FileSharing.Providers.V2
         /// <summary>Sends a request (JSON body or form) and reads the JSON answer; API calls carry the session's bearer token.</summary>
         public IBoxResponse<T> Send<T>(string method, string relativeUrl, JToken json = null, string form = null, bool authorize = true)
         {
-            // Mono's synchronous web calls wait on tasks of the current scheduler: off a UI-thread scheduler they would never run
-            if (TaskScheduler.Current != TaskScheduler.Default)
+            // Mono's synchronous web calls wait on continuations of the caller's synchronization context or scheduler: on the UI thread they would never run
+            if (SynchronizationContext.Current != null || TaskScheduler.Current != TaskScheduler.Default)
                 return Task.Run(() => Send<T>(method, relativeUrl, json, form, authorize)).GetAwaiter().GetResult();
             var request = CreateRequest(method, BaseUrl + relativeUrl, authorize);
             try
