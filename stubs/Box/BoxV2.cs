@@ -245,6 +245,10 @@ namespace Box.FileSharing.Providers.V2
         /// <summary>Sends a request (JSON body or form) and reads the JSON answer; API calls carry the session's bearer token.</summary>
         public IBoxResponse<T> Send<T>(string method, string relativeUrl, JToken json = null, string form = null, bool authorize = true)
         {
+            // Mono's request streams wait on continuations scheduled on the caller's synchronization context or task scheduler:
+            // on the UI thread, or in a task continuing there, that wait never ends. Such callers have the request made on the pool.
+            if (SynchronizationContext.Current != null || System.Threading.Tasks.TaskScheduler.Current != System.Threading.Tasks.TaskScheduler.Default)
+                return System.Threading.Tasks.Task.Run(() => Send<T>(method, relativeUrl, json, form, authorize)).GetAwaiter().GetResult();
             var request = CreateRequest(method, BaseUrl + relativeUrl, authorize);
             try
             {

@@ -18,10 +18,10 @@ namespace Box.PowerPoint.AddIn.Tests
     [Collection("AddIn")]
     public sealed class ShareTests : IDisposable
     {
-        private const string Alice = "alice@example.com";
-        private readonly AddInFixture _fixture;
+        private const string Alice = "alice@example.com", Carol = "carol@example.net";
         private static readonly ResourceManager Strings = new ResourceManager("Box.PowerPoint.AddIn.Localization.Resources", typeof(ThisAddIn).Assembly);
-        private static readonly string[] Levels = { "OpenAccessLabel", "CompanyAccessLabel", "CollaboratorsAccessLabel", "RemoveLinkLabel" };
+        private static readonly string[] Levels = new[] { "OpenAccessLabel", "CompanyAccessLabel", "CollaboratorsAccessLabel", "RemoveLinkLabel" }.Select(Strings.GetString).ToArray();
+        private readonly AddInFixture _fixture;
         private Task _click;
 
         public ShareTests(AddInFixture fixture)
@@ -30,50 +30,19 @@ namespace Box.PowerPoint.AddIn.Tests
         }
 
         [Fact]
-        public void ShareWindowShowsTheLinkChangesAccessCopiesRemovesAndEnablesIt()
+        public void ShareWindowShowsAndChangesTheLink()
         {
             var id = TrackedBoxFile(Alice);
             var url = (string)Link(id, "{\"access\":\"open\"}")["url"];
             var form = ShareWindow(url);
-            var combo = (ComboBox)Find(form, "AccessLevelComboBox");
-            Assert.Equal(Levels.Select(Strings.GetString), Get(form, () => combo.Items.Cast<string>().ToArray()));
-            Assert.Equal(0, Get(form, () => combo.SelectedIndex));
+            Assert.Equal(Levels, Items(form));
+            Assert.Equal(0, Get(form, () => Access(form).SelectedIndex));
 
-            Do(form, () => combo.SelectedIndex = 2);
-            Until(() => (string)Link(id)["access"] == "collaborators");
-
-            Do(form, () => ((Button)Find(form, "CopyLinkButton")).PerformClick());
+            Press(form, "CopyLinkButton");
             Assert.Equal(url, Get(form, Clipboard.GetText));
 
-            // Email hands a mailto: URL to the shell; Mono here has no handler for it, so Process.Start throws from EmailShareLink.
-            var email = Record.Exception(() => Get(form, () => { ((Button)Find(form, "EmailLinkButton")).PerformClick(); return 0; }));
-            Assert.Contains("EmailShareLink", email?.ToString() ?? "");
-
-            var warning = _fixture.Answer("BoxMessageBox", "MessageBoxNo");
-            Do(form, () => combo.SelectedIndex = 3);
-            Assert.Contains(Strings.GetString("ShareLinkRemovalWarning"), warning.Result);
-            Until(() => Get(form, () => combo.SelectedIndex) == 2);
-            Assert.Equal(url, (string)Link(id)["url"]);
-
-            warning = _fixture.Answer("BoxMessageBox", "MessageBoxYes");
-            Do(form, () => combo.SelectedIndex = 3);
-            Assert.NotNull(warning.Result);
-            Until(() => Link(id) == null && Get(form, () => Find(form, "EnableSharingLink").Visible));
-
-            ClickLink(form, "EnableSharingLink");
-            Until(() => Link(id) != null && Get(form, () => Find(form, "LinkUrl").Text) == (string)Link(id)["url"]);
-            Assert.Equal("company", (string)Link(id)["access"]);
-            CloseShareWindow(form);
-        }
-
-        [Fact]
-        public void ShareWindowAdvancedOptionsChangeDownloadAndExpiry()
-        {
-            var id = TrackedBoxFile(Alice);
-            var form = ShareWindow((string)Link(id, "{\"access\":\"open\"}")["url"]);
             var download = (CheckBox)Find(form, "AllowDownloadingCheckBox");
-            Assert.False(Get(form, () => download.Visible));
-
+            Assert.False(Shows(form, "AllowDownloadingCheckBox"));
             ClickLink(form, "AdvancedLink");
             Assert.True(Get(form, () => download.Visible && download.Checked));
             Do(form, () => download.Checked = false);
@@ -83,18 +52,33 @@ namespace Box.PowerPoint.AddIn.Tests
             var picker = PickDate(date);
             ClickLink(form, "SetExpirationLink");
             Assert.NotNull(picker.Result);
-            Until(() => Expiry(id) == date);
-            Until(() => Get(form, () => Find(form, "ExpiryLabel").Text) == string.Format(Strings.GetString("YourLinkExpiresLabel"), date.ToShortDateString()));
+            Until(() => Expiry(id) == date && Text(form, "ExpiryLabel") == string.Format(Strings.GetString("YourLinkExpiresLabel"), date.ToShortDateString()));
 
             // a past date is not sent (ShowDatePicker keeps only future dates): the link keeps its expiry
             picker = PickDate(DateTime.Today.AddDays(-1));
             ClickLink(form, "EditExpiryLink");
             Assert.NotNull(picker.Result);
-            Until(() => Get(form, () => Find(form, "EditExpiryLink").Visible));
+            Until(() => Shows(form, "EditExpiryLink"));
             Assert.Equal(date, Expiry(id));
-
             ClickLink(form, "RemoveExpiryLink");
-            Until(() => Expiry(id) == null && Get(form, () => Find(form, "SetExpirationLink").Visible));
+            Until(() => Expiry(id) == null && Shows(form, "SetExpirationLink"));
+
+            Choose(form, 2);
+            Until(() => (string)Link(id)["access"] == "collaborators");
+
+            var warning = _fixture.Answer("BoxMessageBox", "MessageBoxNo");
+            Choose(form, 3);
+            Assert.Contains(Strings.GetString("ShareLinkRemovalWarning"), warning.Result);
+            Until(() => Get(form, () => Access(form).SelectedIndex) == 2);
+            Assert.Equal(url, (string)Link(id)["url"]);
+            warning = _fixture.Answer("BoxMessageBox", "MessageBoxYes");
+            Choose(form, 3);
+            Assert.NotNull(warning.Result);
+            Until(() => Link(id) == null && Shows(form, "EnableSharingLink"));
+
+            ClickLink(form, "EnableSharingLink");
+            Until(() => Link(id) != null && Text(form, "LinkUrl") == (string)Link(id)["url"]);
+            Assert.Equal("company", (string)Link(id)["access"]);
             CloseShareWindow(form);
         }
 
@@ -102,19 +86,17 @@ namespace Box.PowerPoint.AddIn.Tests
         public void BackstageShareTabShowsAndChangesTheLink()
         {
             var id = TrackedBoxFile(Alice);
-            var url = (string)Link(id, "{}")["url"];
+            var url = (string)Link(id, "{\"access\":\"open\"}")["url"];
             _fixture.Window.ShowBackstage("BoxShareBackstageTab");
             Until(() => _fixture.Item("BsSharedLink").Label == url);
-            Assert.Equal(Levels.Select(Strings.GetString), _fixture.Item("BsAccessLevel").ItemLabels);
-            Assert.Equal(1, _fixture.Item("BsAccessLevel").SelectedIndex);
+            Assert.Equal(Levels, _fixture.Item("BsAccessLevel").ItemLabels);
+            Assert.Equal(0, _fixture.Item("BsAccessLevel").SelectedIndex);
 
             _fixture.Click("BsCopyLink");
             Assert.True(_fixture.Item("BsCopiedToClipboard").Shown);
             Assert.Equal(url, _fixture.Window.Invoke(new Func<string>(Clipboard.GetText)));
             Until(() => !_fixture.Item("BsCopiedToClipboard").Shown, 5000);
 
-            _fixture.Window.SelectItem("BsAccessLevel", 0);
-            Assert.Equal("open", (string)Link(id)["access"]);
             _fixture.Window.SelectItem("BsAccessLevel", 1);
             Assert.Equal("company", (string)Link(id)["access"]);
 
@@ -133,7 +115,7 @@ namespace Box.PowerPoint.AddIn.Tests
             Assert.Null(Expiry(id));
             Assert.True(_fixture.Item("BsSetExpiry").Shown);
 
-            // Email and open hand a URL to the shell; Mono here has no handler for it, so Process.Start throws from the callback.
+            // Email (mailto:) and open hand a URL to the shell, which this Mono cannot do: Process.Start throws in the callback.
             _fixture.Click("BsEmailLink");
             Assert.Contains("EmailShareLink", _fixture.Window.LastError?.ToString() ?? "");
             _fixture.Click("BsSharedLink");
@@ -151,9 +133,8 @@ namespace Box.PowerPoint.AddIn.Tests
         [Fact]
         public void SharingADocumentNotOnBoxSavesItThenCreatesTheLink()
         {
-            SignIn(Alice);
-            var name = "Share-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".pptx";
-            var path = Path.Combine(_fixture.Folder, name);
+            _fixture.SignIn(Carol);
+            var path = Path.Combine(_fixture.Folder, NewName());
             File.WriteAllText(path, "slides");
             _fixture.Window.OpenPresentation(path);
             var form = ShareWindow(null);
@@ -161,14 +142,16 @@ namespace Box.PowerPoint.AddIn.Tests
             {
                 var picker = WaitForm("FilePickerSaveForm");
                 Until(() => Get(picker, () => ((ComboBox)Find(picker, "pathComboBox")).Items.Count > 0));
-                Do(picker, () => ((Button)Find(picker, "saveButton")).PerformClick());
+                Press(picker, "saveButton");
             });
             ClickLink(form, "EnableSharingLink");
             save.Wait();
-            Until(() => _fixture.Item("ViewOnBox").Shown);
-            var id = (string)JObject.Parse(_fixture.Api(_fixture.Service.SignIn(Alice), HttpMethod.Get, "2.0/search?query=" + name))["entries"].Single()["id"];
-            Until(() => Link(id) != null && Get(form, () => Find(form, "LinkUrl").Text) == (string)Link(id)["url"]);
-            Assert.Equal("company", (string)Link(id)["access"]);
+            string id = null;
+            Until(() => (id = (string)JObject.Parse(_fixture.Api(_fixture.Service.SignIn(Carol), HttpMethod.Get, "2.0/search?query=" + Path.GetFileName(path)))["entries"].FirstOrDefault()?["id"]) != null);
+            Until(() => Link(id, null, Carol) != null && Text(form, "LinkUrl") == (string)Link(id, null, Carol)["url"]);
+            // Carol has no enterprise: the service's default access is open, and the levels offer no company
+            Assert.Equal("open", (string)Link(id, null, Carol)["access"]);
+            Assert.Equal(new[] { Levels[0], Levels[2], Levels[3] }, Items(form));
             CloseShareWindow(form);
         }
 
@@ -176,29 +159,26 @@ namespace Box.PowerPoint.AddIn.Tests
         public void ShareErrorsShowTheirMessagesAndA401SignsOut()
         {
             var id = TrackedBoxFile(Alice);
-            Link(id, "{}");
+            var form = ShareWindow((string)Link(id, "{}")["url"]);
+            Until(() => _fixture.Item("LockUnlock").Label == Strings.GetString("RibbonLockedLabel")); // opening locks the file: that ends first
             var serviceUrl = Environment.GetEnvironmentVariable("BOX_SERVICE_URL");
             try
             {
                 Environment.SetEnvironmentVariable("BOX_SERVICE_URL", "http://127.0.0.1:9/");
                 var message = _fixture.Answer("BoxMessageBox", "OkButton");
-                var form = ShareWindow(null);
+                Choose(form, 0);
                 Assert.Contains(Strings.GetString("ErrorConnection"), message.Result);
-                CloseShareWindow(form);
             }
             finally
             {
                 Environment.SetEnvironmentVariable("BOX_SERVICE_URL", serviceUrl);
             }
+            Assert.Equal("company", (string)Link(id)["access"]);
 
             // the session is revoked at the service: the next change gets 401, the add-in signs out and the window closes
-            var window = ShareWindow((string)Link(id)["url"]);
             var session = ServiceLocator.Instance.GetService<IDataStoreService>().AuthSession;
-            using (var client = new HttpClient())
-            {
-                client.PostAsync(_fixture.Service.BaseUrl + "oauth2/revoke", new StringContent("token=" + session.RefreshToken, Encoding.ASCII, "application/x-www-form-urlencoded")).Result.Dispose();
-            }
-            Do(window, () => ((ComboBox)Find(window, "AccessLevelComboBox")).SelectedIndex = 0);
+            _fixture.Api(session.AccessToken, HttpMethod.Post, "oauth2/revoke", "token=" + session.RefreshToken);
+            Choose(form, 2);
             Assert.True(_click.Wait(20000), "the share window stayed open");
             Assert.False(_fixture.SignedIn);
         }
@@ -207,47 +187,34 @@ namespace Box.PowerPoint.AddIn.Tests
         public void ChangingTheLinkOfAnotherUsersFileIsForbidden()
         {
             var id = TrackedBoxFile("bob@example.com", Alice);
-            Link(id, "{}");
-            var form = ShareWindow((string)Link(id)["url"]);
+            var form = ShareWindow((string)Link(id, "{}")["url"]);
             var message = _fixture.Answer("BoxMessageBox", "OkButton");
-            Do(form, () => ((ComboBox)Find(form, "AccessLevelComboBox")).SelectedIndex = 0);
+            Choose(form, 0);
             Assert.Contains(Strings.GetString("SharedLinkForbidden"), message.Result);
             Assert.Equal("company", (string)Link(id)["access"]);
             CloseShareWindow(form);
         }
 
-        /// <summary>Closes what a failed test left open: its dialogs (newest first) and the backstage.</summary>
+        /// <summary>Closes what a failed test left open (dialogs, newest first; the backstage), unless the window's thread is blocked.</summary>
         public void Dispose()
         {
-            for (var i = 0; i < 5; i++)
+            if (!_fixture.Window.BeginInvoke((Action)(() => { })).AsyncWaitHandle.WaitOne(20000))
             {
-                Form open = null;
-                try
-                {
-                    open = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f != _fixture.Window);
-                }
-                catch (InvalidOperationException)
-                {
-                }
-                if (open == null)
-                {
-                    break;
-                }
+                return;
+            }
+            Form open;
+            for (var i = 0; i < 5 && (open = OpenForm(f => f != _fixture.Window)) != null; i++)
+            {
                 open.BeginInvoke((Action)open.Close);
                 AddInFixture.WaitFor(() => !open.Visible, 5000);
             }
             _fixture.Window.HideBackstage();
         }
 
-        #region Helpers
-
-        /// <summary>
-        /// Uploads a new file as its owner with the API, then opens it in the add-in as the given user from the ribbon's recent files
-        /// (the user downloads it with the API first when it is not theirs, so that it is among their recents); returns its id.
-        /// </summary>
+        /// <summary>Uploads a file as its owner and opens it as the user from the recent files (downloading it puts another's file there); returns its id.</summary>
         private string TrackedBoxFile(string login, string owner = null)
         {
-            var name = "Share-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".pptx";
+            var name = NewName();
             string id;
             using (var client = new HttpClient())
             using (var content = new MultipartFormDataContent())
@@ -261,7 +228,7 @@ namespace Box.PowerPoint.AddIn.Tests
             {
                 _fixture.Api(_fixture.Service.SignIn(login), HttpMethod.Get, "2.0/files/" + id + "/content");
             }
-            SignIn(login);
+            _fixture.SignIn(login);
             _fixture.Window.ShowBackstage();
             _fixture.Window.HideBackstage();
             string recent = null;
@@ -272,50 +239,28 @@ namespace Box.PowerPoint.AddIn.Tests
             return id;
         }
 
-        /// <summary>
-        /// Signs in through the ribbon. A fresh sign-in can be undone at once by the add-in itself (the session file watcher
-        /// empties the session while it reloads it, and a call made then signs out), so a failed sign-in is tried again.
-        /// </summary>
-        private void SignIn(string login)
-        {
-            for (var attempt = 1; ; attempt++)
-            {
-                try
-                {
-                    _fixture.SignIn(login);
-                }
-                catch (Exception) when (attempt < 3)
-                {
-                }
-                if (!AddInFixture.WaitFor(() => !_fixture.SignedIn, 1000) || attempt == 3)
-                {
-                    return;
-                }
-            }
-        }
-
-        /// <summary>Opens the share window with the ribbon's Share; waits for it to show the link, when one is given.</summary>
+        /// <summary>Opens the share window with Share; waits for the link, when given.</summary>
         private Form ShareWindow(string url)
         {
             _click = Task.Run(() => _fixture.Click("ShareFromBox"));
             var form = WaitForm("ShareForm");
-            Until(() => url == null || Get(form, () => Find(form, "LinkUrl").Text) == url);
+            Until(() => url == null || Text(form, "LinkUrl") == url);
             return form;
         }
 
         private void CloseShareWindow(Form form)
         {
-            Do(form, () => ((Button)Find(form, "CloseButton")).PerformClick());
+            Press(form, "CloseButton");
             Assert.True(_click.Wait(20000), "the share window did not close");
         }
 
         private Task<string> PickDate(DateTime date) =>
             _fixture.Answer("BoxDatePicker", "OkButton", f => ((DateTimePicker)Find(f, "DatePicker")).Value = date);
 
-        /// <summary>The file's shared link at the service (as its owner Alice), after an optional change; null when it has none.</summary>
-        private JToken Link(string id, string change = null)
+        /// <summary>The file's shared link at the service (as its owner), after an optional change; null if none.</summary>
+        private JToken Link(string id, string change = null, string owner = Alice)
         {
-            var token = _fixture.Service.SignIn(Alice);
+            var token = _fixture.Service.SignIn(owner);
             var file = change == null
                 ? _fixture.Api(token, HttpMethod.Get, "2.0/files/" + id)
                 : _fixture.Api(token, HttpMethod.Put, "2.0/files/" + id, "{\"shared_link\":" + change + "}");
@@ -325,32 +270,54 @@ namespace Box.PowerPoint.AddIn.Tests
 
         private DateTime? Expiry(string id) => ((DateTime?)Link(id)["unshared_at"])?.ToLocalTime().Date;
 
+        private static string NewName() => "Share-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".pptx";
+
         private static void Until(Func<bool> condition, int timeoutMs = 20000, [CallerLineNumber] int line = 0) =>
             Assert.True(AddInFixture.WaitFor(condition, timeoutMs), "condition at line " + line);
+
+        private static Form OpenForm(Func<Form, bool> match)
+        {
+            try
+            {
+                return Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.IsHandleCreated && match(f));
+            }
+            catch (InvalidOperationException)
+            {
+                return null;
+            }
+        }
 
         private static Form WaitForm(string name)
         {
             Form form = null;
-            Until(() =>
-            {
-                try
-                {
-                    form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Name == name && f.Visible && f.IsHandleCreated);
-                }
-                catch (InvalidOperationException)
-                {
-                }
-                return form != null;
-            });
+            Until(() => (form = OpenForm(f => f.Name == name)) != null);
             return form;
         }
 
         private static Control Find(Form form, string name) => form.Controls.Find(name, true).First();
 
-        /// <summary>Runs an action on the form's thread without waiting (it may open a dialog).</summary>
+        private static ComboBox Access(Form form) => (ComboBox)Find(form, "AccessLevelComboBox");
+
+        private static string[] Items(Form form) => Get(form, () => Access(form).Items.Cast<string>().ToArray());
+
+        /// <summary>Reads on the form's thread; fails when that thread is blocked.</summary>
+        private static T Get<T>(Form form, Func<T> read)
+        {
+            var call = form.BeginInvoke(read);
+            Assert.True(call.AsyncWaitHandle.WaitOne(20000), "the window's thread is blocked");
+            return (T)form.EndInvoke(call);
+        }
+
+        private static string Text(Form form, string name) => Get(form, () => Find(form, name).Text);
+
+        private static bool Shows(Form form, string name) => Get(form, () => Find(form, name).Visible);
+
+        /// <summary>Runs on the form's thread without waiting (it may open a dialog).</summary>
         private static void Do(Form form, Action action) => form.BeginInvoke(action);
 
-        private static T Get<T>(Form form, Func<T> read) => (T)form.Invoke(read);
+        private static void Press(Form form, string button) => Do(form, () => ((Button)Find(form, button)).PerformClick());
+
+        private static void Choose(Form form, int index) => Do(form, () => Access(form).SelectedIndex = index);
 
         private static void ClickLink(Form form, string name)
         {
@@ -358,7 +325,5 @@ namespace Box.PowerPoint.AddIn.Tests
             var onClicked = typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic);
             Do(form, () => onClicked.Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) }));
         }
-
-        #endregion
     }
 }

@@ -363,7 +363,6 @@ namespace Box.Backstage.Services
 
         private void LoadAuthTokenFromFile()
         {
-            AuthSession = null;
             try
             {
                 Logging.LogDebug("LoadAuthTokenFromFile");
@@ -379,6 +378,7 @@ namespace Box.Backstage.Services
                 }
                 else
                 {
+                    AuthSession = null;
                     Logging.LogInfo(
                         $"LoadAuthTokenFromFile Information is missing. User has logged out. encryptedSession = {encryptedSession != null}, encryptedSession.AccessToken = {encryptedSession != null && string.IsNullOrWhiteSpace(encryptedSession.AccessToken)}, encryptedSession.RefreshToken = {encryptedSession != null && string.IsNullOrWhiteSpace(encryptedSession.RefreshToken)}");
                 }
