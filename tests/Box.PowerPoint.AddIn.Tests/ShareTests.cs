@@ -235,7 +235,7 @@ namespace Box.PowerPoint.AddIn.Tests
             Until(() => (recent = Enumerable.Range(0, 10).Select(i => "RecentFile_" + i).FirstOrDefault(r => _fixture.Item(r).Label == name)) != null);
             _fixture.Click("RecentFiles");
             _fixture.Click(recent);
-            Until(() => _fixture.Item("ViewOnBox").Shown);
+            Until(() => _fixture.Window.Application.ActivePresentation.Name == name && _fixture.Item("ViewOnBox").Shown);
             return id;
         }
 
