@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using Box.Backstage.Managers;
+using Box.Backstage.Utils;
 using Box.GlobalLibrary;
 
 namespace Box.Backstage.Forms
@@ -105,9 +106,7 @@ namespace Box.Backstage.Forms
             {
                 Logging.LogDebug("Search canceled");
                 SearchKeyword = string.Empty;
-                EventHandler handler = SearchCanceled;
-                if (handler != null)
-                    handler(this, EventArgs.Empty);
+                CommonFunctions.FireEvent(this, SearchCanceled);
             }
         }
 
