@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.IO;
-using System.Resources;
 using Xunit;
 
 namespace Box.PowerPoint.AddIn.Tests
@@ -9,7 +8,6 @@ namespace Box.PowerPoint.AddIn.Tests
     [Collection("AddIn")]
     public class AccountTests
     {
-        private static readonly ResourceManager Strings = new ResourceManager("Box.PowerPoint.AddIn.Localization.Resources", typeof(ThisAddIn).Assembly);
         private readonly AddInFixture _fixture;
 
         public AccountTests(AddInFixture fixture)
@@ -21,8 +19,8 @@ namespace Box.PowerPoint.AddIn.Tests
         public void AccountShowsTheUserAndTogglesTheDetailsWithTheVersion()
         {
             _fixture.SignIn("carol@example.net");
-            var signedInAs = string.Format(Strings.GetString("SignedInAs"), "Carol Novak");
-            var version = string.Format(Strings.GetString("RibbonVersionLabel"), typeof(ThisAddIn).Assembly.GetName().Version);
+            var signedInAs = string.Format(AddInFixture.Strings.GetString("SignedInAs"), "Carol Novak");
+            var version = string.Format(AddInFixture.Strings.GetString("RibbonVersionLabel"), typeof(ThisAddIn).Assembly.GetName().Version);
             Assert.Equal(signedInAs, _fixture.Item("UserName").Label);
             Assert.Equal("carol@example.net", _fixture.Item("UserLogin").Label);
             Assert.Equal(version, _fixture.Item("Version").Label);

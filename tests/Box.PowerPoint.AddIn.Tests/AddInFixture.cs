@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Resources;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -16,6 +17,9 @@ namespace Box.PowerPoint.AddIn.Tests
     /// </summary>
     public sealed class AddInFixture : IDisposable
     {
+        /// <summary>The add-in's localized strings.</summary>
+        public static readonly ResourceManager Strings = new ResourceManager("Box.PowerPoint.AddIn.Localization.Resources", typeof(ThisAddIn).Assembly);
+
         public BoxService.BoxServer Service { get; }
         public PowerPointWindow Window { get; private set; }
         public string Folder { get; }
@@ -108,16 +112,7 @@ namespace Box.PowerPoint.AddIn.Tests
                 var end = DateTime.Now.AddMilliseconds(timeoutMs);
                 while (DateTime.Now < end)
                 {
-                    Form form = null;
-                    try
-                    {
-                        form = System.Windows.Forms.Application.OpenForms.Cast<Form>()
-                            .FirstOrDefault(f => f.Name == formName && f.Visible && f.IsHandleCreated);
-                    }
-                    catch (InvalidOperationException)
-                    {
-                        // the list changed while it was read
-                    }
+                    Form form = OpenForm(formName);
                     if (form != null)
                     {
                         return (string)form.Invoke(new Func<string>(() =>
@@ -144,6 +139,27 @@ namespace Box.PowerPoint.AddIn.Tests
                     yield return text;
                 }
             }
+        }
+
+        /// <summary>The shown dialog of that name, or null.</summary>
+        public static Form OpenForm(string name)
+        {
+            try
+            {
+                return System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == name && f.Visible && f.IsHandleCreated);
+            }
+            catch (InvalidOperationException)
+            {
+                return null; // the list changed while it was read
+            }
+        }
+
+        /// <summary>Waits for the dialog of that name to show.</summary>
+        public static Form WaitForm(string name)
+        {
+            Form form = null;
+            Assert.True(WaitFor(() => (form = OpenForm(name)) != null), name + " did not show");
+            return form;
         }
 
         public static bool WaitFor(Func<bool> condition, int timeoutMs = 20000)

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.NetworkInformation;
-using System.Resources;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -17,7 +16,6 @@ namespace Box.PowerPoint.AddIn.Tests
     public class LockTests : IDisposable
     {
         private const string Alice = "alice@example.com", Bob = "bob@example.com";
-        private static readonly ResourceManager Strings = new ResourceManager("Box.PowerPoint.AddIn.Localization.Resources", typeof(ThisAddIn).Assembly);
         private readonly AddInFixture _fixture;
         private readonly string _alice, _bob;
 
@@ -158,7 +156,7 @@ namespace Box.PowerPoint.AddIn.Tests
 
         #region Helpers
 
-        private static string S(string key) => Strings.GetString(key);
+        private static string S(string key) => AddInFixture.Strings.GetString(key);
 
         private static string AutoLocked => S("RibbonLockedAutoLockedTooltip");
 
@@ -229,7 +227,7 @@ namespace Box.PowerPoint.AddIn.Tests
                 var home = DateTime.MinValue;
                 for (var end = DateTime.Now.AddSeconds(30); DateTime.Now < end; Thread.Sleep(100))
                 {
-                    var form = OpenForm("FilePickerOpenForm");
+                    var form = AddInFixture.OpenForm("FilePickerOpenForm");
                     if (form != null && (bool)form.Invoke(new Func<bool>(() =>
                     {
                         var item = ((ListView)form.Controls.Find("ItemListView", true)[0]).Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == name);
@@ -249,7 +247,7 @@ namespace Box.PowerPoint.AddIn.Tests
                         return null;
                     }
                 }
-                var open = OpenForm("FilePickerOpenForm");
+                var open = AddInFixture.OpenForm("FilePickerOpenForm");
                 open?.Invoke(new Action(() => PerformClick(open, "cancelButton")));
                 return name + " not picked in the file picker";
             });
@@ -264,18 +262,6 @@ namespace Box.PowerPoint.AddIn.Tests
                 return _fixture.Window.Application.ActivePresentation.FullName;
             }
             catch (System.Runtime.InteropServices.COMException)
-            {
-                return null;
-            }
-        }
-
-        private static Form OpenForm(string name)
-        {
-            try
-            {
-                return System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == name && f.Visible && f.IsHandleCreated);
-            }
-            catch (InvalidOperationException)
             {
                 return null;
             }

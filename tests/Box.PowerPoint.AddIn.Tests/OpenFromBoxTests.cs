@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
-using System.Resources;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Box.Backstage.Services;
@@ -18,7 +17,6 @@ namespace Box.PowerPoint.AddIn.Tests
     [Collection("AddIn")]
     public class OpenFromBoxTests
     {
-        private static readonly ResourceManager Strings = new ResourceManager("Box.PowerPoint.AddIn.Localization.Resources", typeof(ThisAddIn).Assembly);
         private readonly AddInFixture _fixture;
         private readonly HashSet<Form> _answered = new HashSet<Form>();
         private string _token, _folderId, _folder;
@@ -64,7 +62,7 @@ namespace Box.PowerPoint.AddIn.Tests
                 Wait(form, names => names.SequenceEqual(sub));
                 Ui(form, () => Find(form, "SearchBox").Text = piece);
                 Wait(form, names => names.SequenceEqual(new[] { "Deep-" + _folder + ".pptx", fresh, _folder }));
-                Assert.Equal(string.Format(Strings.GetString("SearchResults"), piece), Ui(form, () => Combo(form).Items[0].ToString()));
+                Assert.Equal(string.Format(AddInFixture.Strings.GetString("SearchResults"), piece), Ui(form, () => Combo(form).Items[0].ToString()));
                 Ui(form, () => Key((TextBox)Find(form, "SearchBox"), fresh, Keys.Enter));
                 Wait(form, names => names.SequenceEqual(new[] { fresh }) && Combo(form).Items[0] is string);
                 Ui(form, () => Key((TextBox)Find(form, "SearchBox"), "", Keys.Escape));
@@ -102,7 +100,7 @@ namespace Box.PowerPoint.AddIn.Tests
             var message = Reply("OkButton");
             Drive("OpenFromBox", form =>
             {
-                Assert.Equal(Strings.GetString("ErrorFetchingFiles"), message.Result);
+                Assert.Equal(AddInFixture.Strings.GetString("ErrorFetchingFiles"), message.Result);
                 Wait(form, names => Combo(form).Items.Count == 1 && (Combo(form).Items[0] as BoxFolder)?.Name == "All Files" && !Find(form, "loadingImage").Visible);
                 Press(form, "cancelButton");
             });
@@ -114,10 +112,10 @@ namespace Box.PowerPoint.AddIn.Tests
             Seed();
             _fixture.Window.OpenPresentation(_fixture.Presentation);
             LockAsBob("c.pptx", ",\"is_download_prevented\":true");
-            Assert.Equal(Strings.GetString("ErrorOpeningFilePermission"), OpenAndAnswer("c.pptx", () => { }));
-            Assert.Equal(Strings.GetString("ErrorOpeningFileNotFound"), OpenAndAnswer("a.pptx", () => _fixture.Api(_token, HttpMethod.Delete, "2.0/files/" + Id("a.pptx"))));
+            Assert.Equal(AddInFixture.Strings.GetString("ErrorOpeningFilePermission"), OpenAndAnswer("c.pptx", () => { }));
+            Assert.Equal(AddInFixture.Strings.GetString("ErrorOpeningFileNotFound"), OpenAndAnswer("a.pptx", () => _fixture.Api(_token, HttpMethod.Delete, "2.0/files/" + Id("a.pptx"))));
             string refreshToken = ServiceLocator.Instance.GetService<IDataStoreService>().AuthSession.RefreshToken;
-            Assert.Equal(Strings.GetString("ErrorOpeningFileLogin"), OpenAndAnswer("b.pptx", () => Post("oauth2/revoke", new FormUrlEncodedContent(new Dictionary<string, string> { ["token"] = refreshToken }))));
+            Assert.Equal(AddInFixture.Strings.GetString("ErrorOpeningFileLogin"), OpenAndAnswer("b.pptx", () => Post("oauth2/revoke", new FormUrlEncodedContent(new Dictionary<string, string> { ["token"] = refreshToken }))));
             Assert.True(AddInFixture.WaitFor(() => _fixture.Item("SignIn").Shown));
         }
 
@@ -139,7 +137,7 @@ namespace Box.PowerPoint.AddIn.Tests
                 Wait(form, names => names.Contains("Subfolder") && Selected(form) == "Subfolder");
                 var answer = Reply("FilePickerCancel");
                 Menu(form, "Older", "Delete", true);
-                Assert.Equal(string.Format(Strings.GetString("FilePickerConfirmDelete"), "Older"), answer.Result);
+                Assert.Equal(string.Format(AddInFixture.Strings.GetString("FilePickerConfirmDelete"), "Older"), answer.Result);
                 answer = Reply("OkButton");
                 Menu(form, "Older", "Delete", true);
                 Assert.NotNull(answer.Result);
@@ -159,17 +157,17 @@ namespace Box.PowerPoint.AddIn.Tests
                 Enter(form, _folder);
                 var answer = Reply("OkButton");
                 Ui(form, () => Raise(List(form), "OnMouseDown", new MouseEventArgs(MouseButtons.Right, 1, 5, List(form).ClientSize.Height - 5, 0)));
-                Ui(form, () => Strip(form).Items.Cast<ToolStripItem>().Single(i => i.Text == Strings.GetString("ToolTipNewFolder")).PerformClick());
+                Ui(form, () => Strip(form).Items.Cast<ToolStripItem>().Single(i => i.Text == AddInFixture.Strings.GetString("ToolTipNewFolder")).PerformClick());
                 Edit(form, "sub");
-                Assert.Equal(Strings.GetString("ErrorCreatingFolderConflict"), answer.Result);
+                Assert.Equal(AddInFixture.Strings.GetString("ErrorCreatingFolderConflict"), answer.Result);
                 answer = Reply("OkButton");
                 Menu(form, "a.pptx", "Rename");
                 Edit(form, "B.pptx");
-                Assert.Equal(string.Format(Strings.GetString("ErrorRenamingConflict"), "a.pptx"), answer.Result);
+                Assert.Equal(string.Format(AddInFixture.Strings.GetString("ErrorRenamingConflict"), "a.pptx"), answer.Result);
                 answer = Reply("OkButton");
                 Menu(form, "c.pptx", "Delete", true);
                 Assert.NotNull(answer.Result);
-                Assert.Equal(string.Format(Strings.GetString("ErrorDeletingPermissions"), "c.pptx"), Reply("OkButton").Result);
+                Assert.Equal(string.Format(AddInFixture.Strings.GetString("ErrorDeletingPermissions"), "c.pptx"), Reply("OkButton").Result);
                 Wait(form, names => names.SequenceEqual(new[] { "Older", "Sub", "a.pptx", "b.pptx", "c.pptx" }));
                 Press(form, "cancelButton");
             });
@@ -348,7 +346,7 @@ namespace Box.PowerPoint.AddIn.Tests
                 var bounds = List(form).Items.Cast<ListViewItem>().Single(i => i.Text == name).Bounds;
                 Raise(List(form), "OnMouseDown", new MouseEventArgs(MouseButtons.Right, 1, bounds.X + 5, bounds.Y + bounds.Height / 2, 0));
             });
-            var entry = Ui(form, () => Strip(form).Items.Cast<ToolStripItem>().Single(i => i.Text == Strings.GetString(key)));
+            var entry = Ui(form, () => Strip(form).Items.Cast<ToolStripItem>().Single(i => i.Text == AddInFixture.Strings.GetString(key)));
             Action click = () => { Strip(form).Close(); entry.PerformClick(); };
             var done = form.BeginInvoke(click);
             if (!showsDialog)

@@ -226,7 +226,7 @@ namespace Box.PowerPoint.AddIn.Tests
         {
             try
             {
-                var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == formName && f.Visible && f.IsHandleCreated);
+                var form = AddInFixture.OpenForm(formName);
                 return form == null ? null : (string)form.Invoke(new Func<string>(() =>
                     ((FilePickerControl)form.Controls.Find("filePicker", true)[0]).CurrentBoxFolder()?.Id));
             }

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Resources;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -20,7 +19,6 @@ namespace Box.PowerPoint.AddIn.Tests
     public class SaveToBoxTests
     {
         private const string Alice = "alice@example.com";
-        private static readonly ResourceManager Strings = new ResourceManager("Box.PowerPoint.AddIn.Localization.Resources", typeof(ThisAddIn).Assembly);
         private readonly AddInFixture _fixture;
         private readonly string _alice;
 
@@ -65,10 +63,10 @@ namespace Box.PowerPoint.AddIn.Tests
             OpenFolder(picker, folder.Name);
             var message = _fixture.Answer("BoxMessageBox", "OkButton");
             Save(picker, "Budget.txt");
-            Assert.Contains(string.Format(Strings.GetString("SaveFilePickerExtensionMismatch"), "pptx"), message.Result);
+            Assert.Contains(string.Format(AddInFixture.Strings.GetString("SaveFilePickerExtensionMismatch"), "pptx"), message.Result);
             message = _fixture.Answer("BoxMessageBox", "FilePickerCancel");
             Save(picker, "Budget.pptx");
-            Assert.Contains(string.Format(Strings.GetString("SaveFilePickerFileExists"), "Budget.pptx"), message.Result);
+            Assert.Contains(string.Format(AddInFixture.Strings.GetString("SaveFilePickerFileExists"), "Budget.pptx"), message.Result);
             message = _fixture.Answer("BoxMessageBox", "OkButton");
             Save(picker, "Budget.pptx");
             Assert.NotNull(message.Result);
@@ -92,9 +90,9 @@ namespace Box.PowerPoint.AddIn.Tests
             _fixture.Api(_alice, HttpMethod.Delete, "2.0/folders/" + folder.Id + "?recursive=true");
             var message = _fixture.Answer("BoxMessageBox", "OkButton");
             Save(picker, name);
-            Assert.Contains(string.Format(Strings.GetString("ErrorSavingFolderNotFound"), folder.Name), message.Result);
+            Assert.Contains(string.Format(AddInFixture.Strings.GetString("ErrorSavingFolderNotFound"), folder.Name), message.Result);
 
-            picker = WaitForm("FilePickerSaveForm");
+            picker = AddInFixture.WaitForm("FilePickerSaveForm");
             Assert.True(AddInFixture.WaitFor(() => On(picker, () => Picker(picker).CurrentBoxFolder()?.Id) == "0"));
             Save(picker, name);
             Assert.True(click.Wait(60000));
@@ -112,7 +110,7 @@ namespace Box.PowerPoint.AddIn.Tests
             var picker = ShowPicker("SaveToBox", out var click);
             Assert.True(AddInFixture.WaitFor(() => On(picker, () => Picker(picker).CurrentBoxFolder()) != null));
             Save(picker, name);
-            Assert.Contains(Strings.GetString("SaveFileStorageExceeded"), message.Result);
+            Assert.Contains(AddInFixture.Strings.GetString("SaveFileStorageExceeded"), message.Result);
             Assert.True(click.Wait(60000));
 
             Assert.Equal(MsoTriState.msoFalse, Presentation.Saved);
@@ -147,7 +145,7 @@ namespace Box.PowerPoint.AddIn.Tests
 
             var choice = _fixture.Answer("MergeDocumentsForm", "FilePickerCancel");
             _fixture.Click("SaveToBox");
-            Assert.Contains(string.Format(Strings.GetString("SaveFileNewVersionExistsGroupBox"), Presentation.Name), choice.Result);
+            Assert.Contains(string.Format(AddInFixture.Strings.GetString("SaveFileNewVersionExistsGroupBox"), Presentation.Name), choice.Result);
             Assert.Equal(2, Versions(file));
 
             choice = _fixture.Answer("MergeDocumentsForm", "OverwriteButton");
@@ -206,7 +204,7 @@ namespace Box.PowerPoint.AddIn.Tests
                 Edit("unsaved change");
                 var answer = _fixture.Answer("BoxMessageBox", "FilePickerCancel");
                 _fixture.Click("ViewOnBox");
-                Assert.Contains(Strings.GetString("UploadBeforeView"), answer.Result);
+                Assert.Contains(AddInFixture.Strings.GetString("UploadBeforeView"), answer.Result);
 
                 answer = _fixture.Answer("BoxMessageBox", "MessageBoxNo");
                 _fixture.Click("ViewOnBox");
@@ -318,26 +316,7 @@ namespace Box.PowerPoint.AddIn.Tests
         private Form ShowPicker(string controlId, out Task click)
         {
             click = Task.Run(() => _fixture.Click(controlId));
-            return WaitForm("FilePickerSaveForm");
-        }
-
-        private static Form WaitForm(string name)
-        {
-            Form form = null;
-            Assert.True(AddInFixture.WaitFor(() => (form = OpenForm(name)) != null), name + " did not show");
-            return form;
-        }
-
-        private static Form OpenForm(string name)
-        {
-            try
-            {
-                return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == name && f.Visible && f.IsHandleCreated);
-            }
-            catch (InvalidOperationException)
-            {
-                return null; // the list changed while it was read
-            }
+            return AddInFixture.WaitForm("FilePickerSaveForm");
         }
 
         private static Control Find(Control parent, string name) => parent.Controls.Find(name, true).First();

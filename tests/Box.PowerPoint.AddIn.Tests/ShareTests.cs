@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
-using System.Resources;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
@@ -19,8 +18,7 @@ namespace Box.PowerPoint.AddIn.Tests
     public sealed class ShareTests : IDisposable
     {
         private const string Alice = "alice@example.com", Carol = "carol@example.net";
-        private static readonly ResourceManager Strings = new ResourceManager("Box.PowerPoint.AddIn.Localization.Resources", typeof(ThisAddIn).Assembly);
-        private static readonly string[] Levels = new[] { "OpenAccessLabel", "CompanyAccessLabel", "CollaboratorsAccessLabel", "RemoveLinkLabel" }.Select(Strings.GetString).ToArray();
+        private static readonly string[] Levels = new[] { "OpenAccessLabel", "CompanyAccessLabel", "CollaboratorsAccessLabel", "RemoveLinkLabel" }.Select(AddInFixture.Strings.GetString).ToArray();
         private readonly AddInFixture _fixture;
         private Task _click;
 
@@ -52,7 +50,7 @@ namespace Box.PowerPoint.AddIn.Tests
             var picker = PickDate(date);
             ClickLink(form, "SetExpirationLink");
             Assert.NotNull(picker.Result);
-            Until(() => Expiry(id) == date && Text(form, "ExpiryLabel") == string.Format(Strings.GetString("YourLinkExpiresLabel"), date.ToShortDateString()));
+            Until(() => Expiry(id) == date && Text(form, "ExpiryLabel") == string.Format(AddInFixture.Strings.GetString("YourLinkExpiresLabel"), date.ToShortDateString()));
 
             // a past date is not sent (ShowDatePicker keeps only future dates): the link keeps its expiry
             picker = PickDate(DateTime.Today.AddDays(-1));
@@ -68,7 +66,7 @@ namespace Box.PowerPoint.AddIn.Tests
 
             var warning = _fixture.Answer("BoxMessageBox", "MessageBoxNo");
             Choose(form, 3);
-            Assert.Contains(Strings.GetString("ShareLinkRemovalWarning"), warning.Result);
+            Assert.Contains(AddInFixture.Strings.GetString("ShareLinkRemovalWarning"), warning.Result);
             Until(() => Get(form, () => Access(form).SelectedIndex) == 2);
             Assert.Equal(url, (string)Link(id)["url"]);
             warning = _fixture.Answer("BoxMessageBox", "MessageBoxYes");
@@ -110,7 +108,7 @@ namespace Box.PowerPoint.AddIn.Tests
             _fixture.Click("BsSetExpiry");
             Assert.NotNull(picker.Result);
             Assert.Equal(date, Expiry(id));
-            Assert.Equal(string.Format(Strings.GetString("YourLinkExpiresLabel"), date.ToShortDateString()), _fixture.Item("BsLinkExpires").Label);
+            Assert.Equal(string.Format(AddInFixture.Strings.GetString("YourLinkExpiresLabel"), date.ToShortDateString()), _fixture.Item("BsLinkExpires").Label);
             _fixture.Click("BsRemoveExpiry");
             Assert.Null(Expiry(id));
             Assert.True(_fixture.Item("BsSetExpiry").Shown);
@@ -160,14 +158,14 @@ namespace Box.PowerPoint.AddIn.Tests
         {
             var id = TrackedBoxFile(Alice);
             var form = ShareWindow((string)Link(id, "{}")["url"]);
-            Until(() => _fixture.Item("LockUnlock").Label == Strings.GetString("RibbonLockedLabel")); // opening locks the file: that ends first
+            Until(() => _fixture.Item("LockUnlock").Label == AddInFixture.Strings.GetString("RibbonLockedLabel")); // opening locks the file: that ends first
             var serviceUrl = Environment.GetEnvironmentVariable("BOX_SERVICE_URL");
             try
             {
                 Environment.SetEnvironmentVariable("BOX_SERVICE_URL", "http://127.0.0.1:9/");
                 var message = _fixture.Answer("BoxMessageBox", "OkButton");
                 Choose(form, 0);
-                Assert.Contains(Strings.GetString("ErrorConnection"), message.Result);
+                Assert.Contains(AddInFixture.Strings.GetString("ErrorConnection"), message.Result);
             }
             finally
             {
@@ -190,7 +188,7 @@ namespace Box.PowerPoint.AddIn.Tests
             var form = ShareWindow((string)Link(id, "{}")["url"]);
             var message = _fixture.Answer("BoxMessageBox", "OkButton");
             Choose(form, 0);
-            Assert.Contains(Strings.GetString("SharedLinkForbidden"), message.Result);
+            Assert.Contains(AddInFixture.Strings.GetString("SharedLinkForbidden"), message.Result);
             Assert.Equal("company", (string)Link(id)["access"]);
             CloseShareWindow(form);
         }

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Resources;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -17,7 +16,6 @@ namespace Box.PowerPoint.AddIn.Tests
     [Collection("AddIn")]
     public class SignInTests
     {
-        private static readonly ResourceManager Strings = new ResourceManager("Box.PowerPoint.AddIn.Localization.Resources", typeof(ThisAddIn).Assembly);
         private readonly AddInFixture _fixture;
 
         public SignInTests(AddInFixture fixture)
@@ -48,7 +46,7 @@ namespace Box.PowerPoint.AddIn.Tests
             _fixture.Service.WebLogin = "nobody@example.com"; // the authorize page answers an error, so the window waits
             try
             {
-                var error = Strings.GetString("ErrorGenericLogin");
+                var error = AddInFixture.Strings.GetString("ErrorGenericLogin");
                 Assert.Contains(error, SignInRedirectedTo(state => "?code=x&state=wrong", 20000));
                 Assert.Contains(error, SignInRedirectedTo(state => "?state=" + state, 20000));
                 Assert.Null(SignInRedirectedTo(state => "?code=refused&state=" + state, 3000));
@@ -108,7 +106,7 @@ namespace Box.PowerPoint.AddIn.Tests
             var share = Task.Run(() => _fixture.Click("ShareFromBox"));
             try
             {
-                Assert.True(AddInFixture.WaitFor(() => OpenForm("ShareForm") != null), "no share window");
+                Assert.True(AddInFixture.WaitFor(() => AddInFixture.OpenForm("ShareForm") != null), "no share window");
 
                 WriteSession(UserFolder("alice@example.com"), string.Empty, string.Empty);
 
@@ -117,7 +115,7 @@ namespace Box.PowerPoint.AddIn.Tests
             }
             finally
             {
-                var form = OpenForm("ShareForm");
+                var form = AddInFixture.OpenForm("ShareForm");
                 form?.Invoke((Action)form.Close);
             }
 
@@ -141,7 +139,7 @@ namespace Box.PowerPoint.AddIn.Tests
                 Form form = null;
                 WebBrowser browser = null;
                 Uri page = null;
-                Assert.True(AddInFixture.WaitFor(() => (form = OpenForm("V2AuthenticationForm")) != null), "no sign-in window");
+                Assert.True(AddInFixture.WaitFor(() => (form = AddInFixture.OpenForm("V2AuthenticationForm")) != null), "no sign-in window");
                 try
                 {
                     form.Invoke((Action)(() =>
@@ -164,18 +162,6 @@ namespace Box.PowerPoint.AddIn.Tests
             _fixture.Click("SignIn");
             redirect.Wait();
             return message.Result;
-        }
-
-        private static Form OpenForm(string name)
-        {
-            try
-            {
-                return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == name && f.Visible);
-            }
-            catch (InvalidOperationException)
-            {
-                return null;
-            }
         }
 
         private void SignOut()

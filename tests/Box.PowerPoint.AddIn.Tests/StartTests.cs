@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using System.Resources;
 using System.Xml.Linq;
 using Box.Backstage.Ribbon;
 using Xunit;
@@ -12,7 +11,6 @@ namespace Box.PowerPoint.AddIn.Tests
     public class StartTests
     {
         private readonly AddInFixture _fixture;
-        private static readonly ResourceManager Strings = new ResourceManager("Box.PowerPoint.AddIn.Localization.Resources", typeof(ThisAddIn).Assembly);
 
         public StartTests(AddInFixture fixture)
         {
@@ -27,7 +25,7 @@ namespace Box.PowerPoint.AddIn.Tests
                 _fixture.Click("SignOut");
             }
 
-            Assert.Equal(Strings.GetString("RibbonSignIn"), _fixture.Item("SignIn").Label);
+            Assert.Equal(AddInFixture.Strings.GetString("RibbonSignIn"), _fixture.Item("SignIn").Label);
             Assert.True(_fixture.Item("SignIn").Shown);
             Assert.True(_fixture.Item("LearnMore").Shown);
             Assert.True(_fixture.Item("SignUp").Shown);
