@@ -106,11 +106,15 @@ namespace Box.PowerPoint.AddIn.Tests
             }
         }
 
+        /// <summary>Reads the file without keeping the add-in from writing it (File.ReadAllText would make its write fail).</summary>
         private static string Read(string file)
         {
             try
             {
-                return File.ReadAllText(file);
+                using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                {
+                    return reader.ReadToEnd();
+                }
             }
             catch (IOException)
             {

@@ -27,6 +27,9 @@ namespace Box.PowerPoint.AddIn.Tests
 
         public AddInFixture()
         {
+            // The service stand-in, the add-in and the tests' waiting helpers share this process's pool, which Mono starts
+            // with a thread a core and grows slowly: its synchronous web calls wait on pool tasks and stalled for seconds.
+            ThreadPool.SetMinThreads(32, 32);
             Folder = Path.Combine(Path.GetTempPath(), "box-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "appdata"));

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Box.Backstage.Models;
@@ -180,11 +181,25 @@ namespace Box.PowerPoint.AddIn.Tests
 
         private string SessionFile(string login) => Path.Combine(UserFolder(login), "session.xml");
 
-        /// <summary>Writes the session file as DataStoreService does (encrypted tokens; empty ones when signed out).</summary>
+        /// <summary>
+        /// Writes the session file as DataStoreService does (encrypted tokens; empty ones when signed out), holding the
+        /// settings mutex the add-ins share while they read and write their files.
+        /// </summary>
         private static void WriteSession(string userFolder, string accessToken, string refreshToken)
         {
             var session = new OAuthSession { AccessToken = accessToken, RefreshToken = refreshToken };
-            ObjectXMLSerializer<OAuthSession>.Save(session, Path.Combine(userFolder, "session.xml"), new[] { typeof(OAuthSession) });
+            using (var mutex = Mutex.OpenExisting("VelbeFenSettingsMutex"))
+            {
+                mutex.WaitOne();
+                try
+                {
+                    ObjectXMLSerializer<OAuthSession>.Save(session, Path.Combine(userFolder, "session.xml"), new[] { typeof(OAuthSession) });
+                }
+                finally
+                {
+                    mutex.ReleaseMutex();
+                }
+            }
         }
 
         /// <summary>The access token stored for the user (decrypted), or null when the session is empty.</summary>

@@ -87,7 +87,7 @@ namespace Box.Backstage.Forms
 
 		private void OnShareLinkModified()
 		{
-			if (Disposing)
+			if (Disposing || IsDisposed)
 				return;
 
 			if (InvokeRequired)
