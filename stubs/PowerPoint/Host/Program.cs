@@ -48,6 +48,8 @@ namespace PowerPointHost
             {
                 window.ReportError(e, "opening " + presentation);
             }
+            // As in PowerPoint, what an add-in's window leaves unhandled is shown, and PowerPoint and the window go on
+            System.Windows.Forms.Application.ThreadException += (sender, e) => window.ReportError(e.Exception, "an add-in window");
             System.Windows.Forms.Application.Run(window);
             return 0;
         }
