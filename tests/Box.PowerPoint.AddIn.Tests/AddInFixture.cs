@@ -83,7 +83,32 @@ namespace Box.PowerPoint.AddIn.Tests
         public void Click(string id)
         {
             Window.RefreshRibbon();
-            Window.ClickControl(id);
+            Bounded(() => Window.ClickControl(id), "Clicking " + id);
+        }
+
+        public void Bounded(Action step, string name) => Bounded(() => { step(); return 0; }, name);
+
+        /// <summary>
+        /// Runs a step that may show dialogs and returns its result. Dialogs still open after a minute (a helper failed to answer
+        /// them) are closed, so that PowerPoint goes on, and the step fails naming them.
+        /// </summary>
+        public T Bounded<T>(Func<T> step, string name)
+        {
+            var run = System.Threading.Tasks.Task.Run(step);
+            if (System.Threading.Tasks.Task.WaitAny(new[] { run }, 60000) < 0)
+            {
+                var left = new System.Collections.Generic.List<string>();
+                for (var end = DateTime.Now.AddSeconds(30); !run.IsCompleted && DateTime.Now < end; Thread.Sleep(1000))
+                {
+                    foreach (var form in Forms().Where(f => f != Window && f.Visible && f.IsHandleCreated).Reverse())
+                    {
+                        left.Add(form.Name);
+                        form.BeginInvoke((Action)form.Close);
+                    }
+                }
+                throw new Xunit.Sdk.XunitException(name + " did not end in a minute; left open: " + string.Join(", ", left.Distinct()));
+            }
+            return run.GetAwaiter().GetResult();
         }
 
         public bool SignedIn => Item("SignIn").Shown == false && Item("OpenFromBox").Shown;
@@ -144,18 +169,21 @@ namespace Box.PowerPoint.AddIn.Tests
             }
         }
 
-        /// <summary>The shown dialog of that name, or null.</summary>
-        public static Form OpenForm(string name)
+        /// <summary>The open forms (none when the list changed while it was read).</summary>
+        public static Form[] Forms()
         {
             try
             {
-                return System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == name && f.Visible && f.IsHandleCreated);
+                return System.Windows.Forms.Application.OpenForms.Cast<Form>().ToArray();
             }
             catch (InvalidOperationException)
             {
-                return null; // the list changed while it was read
+                return new Form[0];
             }
         }
+
+        /// <summary>The shown dialog of that name, or null.</summary>
+        public static Form OpenForm(string name) => Forms().FirstOrDefault(f => f.Name == name && f.Visible && f.IsHandleCreated);
 
         /// <summary>Waits for the dialog of that name to show.</summary>
         public static Form WaitForm(string name)

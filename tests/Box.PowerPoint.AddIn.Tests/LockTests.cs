@@ -103,10 +103,11 @@ namespace Box.PowerPoint.AddIn.Tests
             Assert.True(ShowsLocked(AutoLocked));
             _fixture.Click("LockUnlock");
             Assert.True(ShowsUnlocked());
-            Assert.True(AddInFixture.WaitFor(LongPollPending), "not subscribed");
+            Assert.True(AddInFixture.WaitFor(SubscribedSinceLastEvent), "not subscribed");
 
             SetLock(_bob, id, null);
             Assert.True(ShowsLocked(LockedTooltip(Bob)), "Bob's lock did not reach the ribbon");
+            Assert.True(AddInFixture.WaitFor(SubscribedSinceLastEvent), "not subscribed after Bob's lock");
             Put(_bob, id, "null");
             Assert.True(ShowsUnlocked(), "Bob's unlock did not reach the ribbon");
 
@@ -136,6 +137,7 @@ namespace Box.PowerPoint.AddIn.Tests
             Assert.Contains(string.Format(S("ErrorLockUnlockForbidden"), S("LockActionName")), forbidden.Result);
             Assert.True(ShowsLocked(LockedTooltip(Bob)));
 
+            Assert.True(AddInFixture.WaitFor(SubscribedSinceLastEvent), "not subscribed after Bob's lock");
             Put(_bob, id, "null");
             Assert.True(ShowsUnlocked());
             _fixture.Api(_alice, HttpMethod.Delete, "2.0/files/" + id);
@@ -219,36 +221,47 @@ namespace Box.PowerPoint.AddIn.Tests
             throw new Xunit.Sdk.XunitException(name + " opened but not tracked as a Box file");
         }
 
-        /// <summary>Picks the file in the open picker, going home until it is listed (else cancels); ends with null or what went wrong.</summary>
+        /// <summary>
+        /// Selects the file in the open picker and clicks Open until the picker closes, going home while the file is not listed or
+        /// not kept selected (Mono keeps no selection in a list without its handle); else cancels. Ends with null or what went wrong.
+        /// </summary>
         private Task<string> Pick(string name)
         {
             return Task.Run(() =>
             {
                 var home = DateTime.MinValue;
+                Form picker = null;
                 for (var end = DateTime.Now.AddSeconds(30); DateTime.Now < end; Thread.Sleep(100))
                 {
-                    var form = AddInFixture.OpenForm("FilePickerOpenForm");
-                    if (form != null && (bool)form.Invoke(new Func<bool>(() =>
+                    picker = picker ?? AddInFixture.OpenForm("FilePickerOpenForm");
+                    if (picker != null && !picker.Visible)
                     {
-                        var item = ((ListView)form.Controls.Find("ItemListView", true)[0]).Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == name);
+                        return null;
+                    }
+                    picker?.Invoke(new Action(() =>
+                    {
+                        if (!picker.Visible)
+                        {
+                            return; // closed by the last Open
+                        }
+                        var list = (ListView)picker.Controls.Find("ItemListView", true)[0];
+                        var item = list.Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == name);
                         if (item != null)
                         {
                             item.Selected = true;
-                            PerformClick(form, "openButton");
+                        }
+                        if (item != null && list.SelectedItems.Count == 1 && list.SelectedItems[0] == item)
+                        {
+                            PerformClick(picker, "openButton");
                         }
                         else if (DateTime.Now > home.AddSeconds(3))
                         {
                             home = DateTime.Now;
-                            PerformClick(form, "HomeButton");
+                            PerformClick(picker, "HomeButton");
                         }
-                        return item != null;
-                    })))
-                    {
-                        return null;
-                    }
+                    }));
                 }
-                var open = AddInFixture.OpenForm("FilePickerOpenForm");
-                open?.Invoke(new Action(() => PerformClick(open, "cancelButton")));
+                picker?.Invoke(new Action(() => PerformClick(picker, "cancelButton")));
                 return name + " not picked in the file picker";
             });
         }
@@ -267,12 +280,7 @@ namespace Box.PowerPoint.AddIn.Tests
             }
         }
 
-        private bool Close()
-        {
-            var close = Task.Run(() => _fixture.Window.ClosePresentation());
-            Assert.True(close.Wait(60000), "closing hung");
-            return close.Result;
-        }
+        private bool Close() => _fixture.Bounded(_fixture.Window.ClosePresentation, "Closing");
 
         private string Name(string id) => (string)JObject.Parse(_fixture.Api(_alice, HttpMethod.Get, "2.0/files/" + id))["name"];
 
@@ -309,23 +317,45 @@ namespace Box.PowerPoint.AddIn.Tests
             }
         }
 
-        /// <summary>Revokes at the service every live token of the user (as the user does on the web), the add-in's included.</summary>
-        private void RevokeTokens(string login)
+        /// <summary>
+        /// True once the add-in has subscribed to events again (a channel opened at the service) since the latest event that
+        /// touches Alice: a change after that reaches its long-poll. A connection to the long-poll port is no sign of it, as the
+        /// one that event answered is kept alive.
+        /// </summary>
+        private bool SubscribedSinceLastEvent()
         {
-            var user = _fixture.Service.Accounts.Users.First(u => u.Login == login).Id;
+            var state = State();
+            var alice = UserId(Alice);
+            var last = state.Events.Where(e => e.UserId == alice || e.OwnerId == alice).Max(e => e.CreatedAt);
+            return state.Channels.Any(c => c.UserId == alice && c.CreatedAt > last);
+        }
+
+        private string UserId(string login) => _fixture.Service.Accounts.Users.First(u => u.Login == login).Id;
+
+        /// <summary>The service's saved state.</summary>
+        private BoxService.BoxState State()
+        {
             BoxService.BoxState state = null;
             Assert.True(AddInFixture.WaitFor(() =>
             {
                 try
                 {
                     state = BoxService.BoxState.Load(Path.Combine(_fixture.Service.DataFolder, "state.json"));
-                    return true;
+                    return state.Items.Count > 0; // else read while the service replaced the file
                 }
                 catch (Exception e) when (e is IOException || e is Newtonsoft.Json.JsonException)
                 {
                     return false; // the service was saving it
                 }
             }));
+            return state;
+        }
+
+        /// <summary>Revokes at the service every live token of the user (as the user does on the web), the add-in's included.</summary>
+        private void RevokeTokens(string login)
+        {
+            var user = UserId(login);
+            var state = State();
             using (var client = new HttpClient())
             {
                 foreach (var token in state.Tokens.Where(t => t.UserId == user && !t.Revoked))

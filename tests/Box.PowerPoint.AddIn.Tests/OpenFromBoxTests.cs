@@ -249,18 +249,18 @@ namespace Box.PowerPoint.AddIn.Tests
         /// <summary>Clicks the ribbon control and drives the picker it shows from a background thread; on failure closes every dialog left.</summary>
         private void Drive(string control, Action<Form> steps)
         {
-            var old = Forms();
+            var old = AddInFixture.Forms();
             var driver = Task.Run(() =>
             {
                 try
                 {
                     Form form = null;
-                    Assert.True(AddInFixture.WaitFor(() => (form = Forms().FirstOrDefault(f => f.Name == "FilePickerOpenForm" && f.Visible && f.IsHandleCreated && !old.Contains(f))) != null));
+                    Assert.True(AddInFixture.WaitFor(() => (form = AddInFixture.Forms().FirstOrDefault(f => f.Name == "FilePickerOpenForm" && f.Visible && f.IsHandleCreated && !old.Contains(f))) != null));
                     steps(form);
                 }
                 catch
                 {
-                    foreach (var f in Forms().Where(f => f != _fixture.Window).Reverse())
+                    foreach (var f in AddInFixture.Forms().Where(f => f != _fixture.Window).Reverse())
                     {
                         f.BeginInvoke((Action)f.Close);
                     }
@@ -276,22 +276,10 @@ namespace Box.PowerPoint.AddIn.Tests
         private Task<string> Reply(string button) => Task.Run(() =>
         {
             Form box = null;
-            Assert.True(AddInFixture.WaitFor(() => (box = Forms().FirstOrDefault(f => f.Name == "BoxMessageBox" && f.Visible && f.IsHandleCreated && !_answered.Contains(f))) != null));
+            Assert.True(AddInFixture.WaitFor(() => (box = AddInFixture.Forms().FirstOrDefault(f => f.Name == "BoxMessageBox" && f.Visible && f.IsHandleCreated && !_answered.Contains(f))) != null));
             _answered.Add(box);
             return Ui(box, () => { var text = Find(box, "MessageLabel").Text; ((Button)Find(box, button)).PerformClick(); return text; });
         });
-
-        private static Form[] Forms()
-        {
-            try
-            {
-                return Application.OpenForms.Cast<Form>().ToArray();
-            }
-            catch (InvalidOperationException)
-            {
-                return new Form[0]; // the list changed while it was read
-            }
-        }
 
         private static T Ui<T>(Control c, Func<T> f) => (T)c.Invoke(f);
         private static void Ui(Control c, Action a) => c.Invoke(a);

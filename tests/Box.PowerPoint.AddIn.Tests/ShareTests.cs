@@ -120,7 +120,7 @@ namespace Box.PowerPoint.AddIn.Tests
             Assert.Contains("SharedLinkClick", _fixture.Window.LastError?.ToString() ?? "");
 
             var warning = _fixture.Answer("BoxMessageBox", "MessageBoxYes");
-            _fixture.Window.SelectItem("BsAccessLevel", 3);
+            _fixture.Bounded(() => _fixture.Window.SelectItem("BsAccessLevel", 3), "Choosing no shared link");
             Assert.NotNull(warning.Result);
             Assert.Null(Link(id));
             _fixture.Click("BsCreateSharedLink");

@@ -67,9 +67,9 @@ namespace Box.Backstage.Managers
                             CancelExistingLongPoll();
 
                             string url = eventOptions.Entries[0].Url;
-                            _pendingEventsWebRequest = (HttpWebRequest)WebRequest.Create(url);
+                            HttpWebRequest request = _pendingEventsWebRequest = (HttpWebRequest)WebRequest.Create(url);
 
-                            _pendingEventsWebRequest.BeginGetResponse(new AsyncCallback(RespCallback), this);
+                            request.BeginGetResponse(new AsyncCallback(RespCallback), request);
                         }
                         else 
                         {
@@ -144,9 +144,12 @@ namespace Box.Backstage.Managers
         {
             try
             {
-                EventsManager eventsManager = (EventsManager)asynchronousResult.AsyncState;
+                EventsManager eventsManager = ServiceLocator.Instance.GetService<EventsManager>();
                 if (eventsManager.CancelInProgress == false)
                 {
+                    // End the request: until its response is closed it holds one of the two connections to the long-poll server
+                    ((HttpWebRequest)asynchronousResult.AsyncState).EndGetResponse(asynchronousResult).Close();
+
                     // Subscribe for next event
                     eventsManager.SubscribeUnsubscribeForEvents();
 
