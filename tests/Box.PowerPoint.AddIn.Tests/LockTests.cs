@@ -223,7 +223,9 @@ namespace Box.PowerPoint.AddIn.Tests
 
         /// <summary>
         /// Selects the file in the open picker and clicks Open until the picker closes, going home while the file is not listed or
-        /// not kept selected (Mono keeps no selection in a list without its handle); else cancels. Ends with null or what went wrong.
+        /// not kept selected; else cancels. Ends with null or what went wrong. The picker's first listing may be filled on the
+        /// fetch's thread while the picker is being shown (its controls had no handle to invoke on yet): Mono then keeps no
+        /// selection, or the list changes while it is read here.
         /// </summary>
         private Task<string> Pick(string name)
         {
@@ -231,6 +233,7 @@ namespace Box.PowerPoint.AddIn.Tests
             {
                 var home = DateTime.MinValue;
                 Form picker = null;
+                Exception error = null;
                 for (var end = DateTime.Now.AddSeconds(30); DateTime.Now < end; Thread.Sleep(100))
                 {
                     picker = picker ?? AddInFixture.OpenForm("FilePickerOpenForm");
@@ -238,31 +241,38 @@ namespace Box.PowerPoint.AddIn.Tests
                     {
                         return null;
                     }
-                    picker?.Invoke(new Action(() =>
+                    try
                     {
-                        if (!picker.Visible)
+                        picker?.Invoke(new Action(() =>
                         {
-                            return; // closed by the last Open
-                        }
-                        var list = (ListView)picker.Controls.Find("ItemListView", true)[0];
-                        var item = list.Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == name);
-                        if (item != null)
-                        {
-                            item.Selected = true;
-                        }
-                        if (item != null && list.SelectedItems.Count == 1 && list.SelectedItems[0] == item)
-                        {
-                            PerformClick(picker, "openButton");
-                        }
-                        else if (DateTime.Now > home.AddSeconds(3))
-                        {
-                            home = DateTime.Now;
-                            PerformClick(picker, "HomeButton");
-                        }
-                    }));
+                            if (!picker.Visible)
+                            {
+                                return; // closed by the last Open
+                            }
+                            var list = (ListView)picker.Controls.Find("ItemListView", true)[0];
+                            var item = list.Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == name);
+                            if (item != null)
+                            {
+                                item.Selected = true;
+                            }
+                            if (item != null && list.SelectedItems.Count == 1 && list.SelectedItems[0] == item)
+                            {
+                                PerformClick(picker, "openButton");
+                            }
+                            else if (DateTime.Now > home.AddSeconds(3))
+                            {
+                                home = DateTime.Now;
+                                PerformClick(picker, "HomeButton");
+                            }
+                        }));
+                    }
+                    catch (Exception e)
+                    {
+                        error = e; // read while the fetch's thread filled it: try again
+                    }
                 }
                 picker?.Invoke(new Action(() => PerformClick(picker, "cancelButton")));
-                return name + " not picked in the file picker";
+                return name + " not picked in the file picker" + (error == null ? "" : ": " + error.Message);
             });
         }
 
