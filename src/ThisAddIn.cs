@@ -83,6 +83,7 @@ namespace Box.PowerPoint.AddIn
         /// </summary>
         private void Application_PresentationBeforeClose(PowerPointInterop.Presentation pres, ref bool cancel)
         {
+            ClosingDocumentSemaphore?.Dispose();
             ClosingDocumentSemaphore = new Semaphore(0, 1);
             if (FileLockUnlockManager.OnDocumentBeingClosed())
             {

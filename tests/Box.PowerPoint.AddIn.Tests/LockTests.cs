@@ -111,6 +111,16 @@ namespace Box.PowerPoint.AddIn.Tests
             Put(_bob, id, "null");
             Assert.True(ShowsUnlocked(), "Bob's unlock did not reach the ribbon");
 
+            // the long-poll fails (its connection drops): the add-in subscribes again
+            var dropped = DateTime.UtcNow;
+            DropLongPolls();
+            Assert.True(AddInFixture.WaitFor(() => State().Channels.Any(c => c.UserId == UserId(Alice) && c.CreatedAt > dropped)), "not subscribed after the long-poll failed");
+            SetLock(_bob, id, null);
+            Assert.True(ShowsLocked(LockedTooltip(Bob)), "Bob's lock did not reach the ribbon after the long-poll failed");
+            Assert.True(AddInFixture.WaitFor(SubscribedSinceLastEvent), "not subscribed after Bob's second lock");
+            Put(_bob, id, "null");
+            Assert.True(ShowsUnlocked());
+
             Assert.True(AddInFixture.WaitFor(LongPollPending));
             _fixture.Window.OpenPresentation(_fixture.Presentation);
             Assert.True(AddInFixture.WaitFor(() => !LongPollPending()), "long-poll kept on a non-Box document");
@@ -149,7 +159,10 @@ namespace Box.PowerPoint.AddIn.Tests
             RevokeTokens(Alice);
             var failures = LogCount("ERROR EventsManager");
             Upload(_fixture.Service.SignIn(Alice));
+            Assert.True(AddInFixture.WaitFor(() => LogCount("ERROR EventsManager") > failures), "subscription did not fail");
+            var firstFailure = DateTime.Now;
             Assert.True(AddInFixture.WaitFor(() => LogCount("ERROR EventsManager") >= failures + 3), "failing subscription not retried");
+            Assert.True(DateTime.Now - firstFailure > TimeSpan.FromSeconds(2), "failing subscription retried without waiting a second, then two");
             var signIn = _fixture.Answer("BoxMessageBox", "OkButton");
             _fixture.Click("LockUnlock");
             Assert.Contains(string.Format(S("ErrorLockUnlockSignIn"), S("LockActionName")), signIn.Result);
@@ -317,6 +330,16 @@ namespace Box.PowerPoint.AddIn.Tests
         {
             return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
                 .Any(c => c.RemoteEndPoint.Port == _fixture.Service.LongPollPort && c.State == TcpState.Established);
+        }
+
+        /// <summary>Drops the long-poll connections, as a network failure does: the service's long-poll listener is closed and opened again.</summary>
+        private void DropLongPolls()
+        {
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var poll = typeof(BoxService.BoxServer).GetField("poll", flags);
+            ((System.Net.HttpListener)poll.GetValue(_fixture.Service)).Close();
+            var handler = Delegate.CreateDelegate(typeof(Action<System.Net.HttpListenerContext>), _fixture.Service, typeof(BoxService.BoxServer).GetMethod("HandlePoll", flags));
+            poll.SetValue(_fixture.Service, typeof(BoxService.BoxServer).GetMethod("Listen", flags).Invoke(_fixture.Service, new object[] { _fixture.Service.LongPollPort, handler }));
         }
 
         private int LogCount(string text)

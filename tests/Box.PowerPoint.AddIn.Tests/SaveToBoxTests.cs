@@ -8,6 +8,8 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Box.Backstage.Controls;
+using Box.Backstage.Managers;
+using Box.Backstage.Services;
 using Microsoft.Office.Core;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -75,6 +77,44 @@ namespace Box.PowerPoint.AddIn.Tests
             Assert.Equal(2, Items(_alice, folder.Id).Count);
             AssertOnBox(existing, Encoding.UTF8.GetBytes("new budget"));
             Assert.True(_fixture.Item("ViewOnBox").Shown);
+        }
+
+        /// <summary>
+        /// Search results are no folder to save into: their listing comes on the UI thread, the Save button is disabled, and
+        /// Enter in the name box saves nothing either.
+        /// </summary>
+        [Fact]
+        public void SaveToBoxFromSearchResultsSavesNothing()
+        {
+            _fixture.SignIn(Alice);
+            var folder = NewFolder("Searched");
+            NewDeck("Searched", "searched slides");
+
+            var picker = ShowPicker("SaveToBox", out var click);
+            var searches = new System.Collections.Generic.List<bool>();
+            EventHandler listed = (s, e) => { if (e is SearchEventArgs) searches.Add(!picker.InvokeRequired); };
+            var pickerManager = ServiceLocator.Instance.GetService<FilePickerViewManager>();
+            pickerManager.FolderFetchCompleted += listed;
+            try
+            {
+                Assert.True(AddInFixture.WaitFor(() => On(picker, () => Picker(picker).CurrentBoxFolder()) != null));
+                On(picker, () => Find(picker, "SearchBox").Text = folder.Name);
+                Assert.True(AddInFixture.WaitFor(() => On(picker, () => !Find(picker, "saveButton").Enabled
+                    && ((ListView)Find(picker, "ItemListView")).Items.Cast<ListViewItem>().Any(i => i.Text == folder.Name))), "no search results");
+                Assert.Equal(new[] { true }, searches);
+
+                var nameBox = Find(picker, "fileNameTextBox");
+                On(picker, () => typeof(Control).GetMethod("OnKeyPress", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(nameBox, new object[] { new KeyPressEventArgs('\r') }));
+                Assert.True(On(picker, () => picker.Visible), "the picker closed to save into no folder");
+                On(picker, () => { ((Button)Find(picker, "cancelButton")).PerformClick(); return 0; });
+                Assert.True(click.Wait(60000));
+            }
+            finally
+            {
+                pickerManager.FolderFetchCompleted -= listed;
+            }
+            Assert.DoesNotContain(Items(_alice, "0"), item => (string)item["name"] == "Searched.pptx");
         }
 
         [Fact]

@@ -96,6 +96,51 @@ namespace Box.PowerPoint.AddIn.Tests
             Assert.Null(StoredToken("alice@example.com"));
         }
 
+        /// <summary>
+        /// A known user whose settings file can be neither read nor made again: the sign-in ends signed out, its session stored
+        /// empty, and the settings mutex free for the other add-ins.
+        /// </summary>
+        [Fact]
+        public void SignInWithUnreadableSettingsStoresAnEmptySessionAndFreesTheSettings()
+        {
+            _fixture.SignIn("carol@example.net");
+            SignOut();
+            var folder = UserFolder("carol@example.net");
+            var settings = Path.Combine(folder, "settings.xml");
+            File.Delete(settings);
+            Directory.CreateDirectory(settings);
+            File.Delete(SessionFile("carol@example.net"));
+            var webLogin = _fixture.Service.WebLogin;
+            try
+            {
+                _fixture.Service.WebLogin = "carol@example.net";
+                _fixture.Click("SignIn");
+
+                Assert.False(_fixture.SignedIn);
+                Assert.True(File.Exists(SessionFile("carol@example.net")), "no session stored");
+                Assert.Null(StoredToken("carol@example.net"));
+                var free = Task.Run(() =>
+                {
+                    using (var mutex = Mutex.OpenExisting("VelbeFenSettingsMutex"))
+                    {
+                        var taken = mutex.WaitOne(5000);
+                        if (taken)
+                        {
+                            mutex.ReleaseMutex();
+                        }
+                        return taken;
+                    }
+                });
+                Assert.True(free.Result, "the settings mutex is still held");
+            }
+            finally
+            {
+                _fixture.Service.WebLogin = webLogin;
+                Directory.Delete(settings);
+                ObjectXMLSerializer<UserSettings>.Save(new UserSettings { Login = "carol@example.net" }, settings, new[] { typeof(UserSettings) });
+            }
+        }
+
         /// <summary>Another Box add-in shares the data folder: its sign-out and sign-in reach this one.</summary>
         [Fact]
         public void SignOutAndSignInInAnotherAddInReachTheRibbonAndCloseTheShareWindow()

@@ -83,9 +83,12 @@ namespace Box.Backstage.Forms
             // the controls are made and measured on the thread that shows them: the drawing library is not thread-safe
             _prepare = () =>
             {
-                InitializeComponent();
-                Icon = CommonFunctions.GetObject("share_from_box1") as Icon;
-                _buttons.ForEach(AddButtonControl);
+                if (components == null) // shown before: the controls are there
+                {
+                    InitializeComponent();
+                    Icon = CommonFunctions.GetObject("share_from_box1") as Icon;
+                    _buttons.ForEach(AddButtonControl);
+                }
                 Text = title;
                 MessageLabel.Text = message;
                 LayoutControls();

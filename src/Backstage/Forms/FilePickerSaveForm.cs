@@ -43,7 +43,7 @@ namespace Box.Backstage.Forms
         void fileNameTextBox_KeyPress(object sender, KeyPressEventArgs e)
         {
             string fileName = fileNameTextBox.Text.Trim();
-            if (e.KeyChar == '\r' && !string.IsNullOrEmpty(fileName))
+            if (e.KeyChar == '\r' && saveButton.Enabled && !string.IsNullOrEmpty(fileName))
             {
                 string expectedFileType = CommonFunctions.DocumentHasNeverBeenSaved() ? "pptx" : CommonFunctions.DocumentExtension();
                 BoxFile existingFile = FilePickerViewManager.LastBackStackItem().ChildResources.SingleOrDefault(resource => resource.Type == ResourceType.File && resource.Name.Equals(fileName, StringComparison.InvariantCultureIgnoreCase)) as BoxFile;
@@ -88,7 +88,7 @@ namespace Box.Backstage.Forms
             else
             {
                 fileNameTextBox.ReadOnly = readOnly;
-                saveButton.Text = string.IsNullOrWhiteSpace(fileNameTextBox.Text) 
+                saveButton.Text = string.IsNullOrWhiteSpace(fileNameTextBox.Text) && readOnly 
                                         ? (saveButton.Text = CommonFunctions.GetString("FilePickerOpen")) 
                                         : (saveButton.Text = CommonFunctions.GetString("SaveFilePickerSave"));
                 saveButton.Enabled = !readOnly;
@@ -165,7 +165,7 @@ namespace Box.Backstage.Forms
                         existingFile = file;
                     }
                 }
-                else
+                if (existingFile == null)
                 {
                     existingFile = FilePickerViewManager.LastBackStackItem().ChildResources.SingleOrDefault(resource => resource.Type == ResourceType.File && resource.Name.Equals(fileName, StringComparison.InvariantCultureIgnoreCase)) as BoxFile;
                 }

@@ -297,20 +297,24 @@ namespace Box.Backstage.Utils
 
         public static bool DoNotAddFooter()
         {
-            RegistryKey boxKey = Registry.LocalMachine.OpenSubKey(@"Software\Box\Box for Office");
-            if (boxKey != null && boxKey.GetValue("EmailFooterDisabled") != null)
+            using (RegistryKey boxKey = Registry.LocalMachine.OpenSubKey(@"Software\Box\Box for Office"))
             {
-                return true;
+                if (boxKey != null && boxKey.GetValue("EmailFooterDisabled") != null)
+                {
+                    return true;
+                }
             }
             return false;
         }
 
         public static bool OutlookPromptDisabled()
         {
-            RegistryKey boxKey = Registry.LocalMachine.OpenSubKey(@"Software\Box\Box for Office");
-            if (boxKey != null && boxKey.GetValue("OutlookPromptDisabled") != null)
+            using (RegistryKey boxKey = Registry.LocalMachine.OpenSubKey(@"Software\Box\Box for Office"))
             {
-                return true;
+                if (boxKey != null && boxKey.GetValue("OutlookPromptDisabled") != null)
+                {
+                    return true;
+                }
             }
             return false;
         }

@@ -28,6 +28,11 @@ namespace Box.Backstage.Managers
         private HttpWebRequest _pendingEventsWebRequest;
 
         /// <summary>
+        /// Guards replacing the pending long poll, so that two subscriptions at once leave only one request
+        /// </summary>
+        private readonly object _longPollLock = new object();
+
+        /// <summary>
         /// Next recovery interval
         /// </summary>
         private int _nextRecoveryTimeInterval;
@@ -64,12 +69,15 @@ namespace Box.Backstage.Managers
 
                         if (eventOptions.Entries.Length > 0)
                         {
-                            CancelExistingLongPoll();
+                            lock (_longPollLock)
+                            {
+                                CancelExistingLongPoll();
 
-                            string url = eventOptions.Entries[0].Url;
-                            HttpWebRequest request = _pendingEventsWebRequest = (HttpWebRequest)WebRequest.Create(url);
+                                string url = eventOptions.Entries[0].Url;
+                                HttpWebRequest request = _pendingEventsWebRequest = (HttpWebRequest)WebRequest.Create(url);
 
-                            request.BeginGetResponse(new AsyncCallback(RespCallback), request);
+                                request.BeginGetResponse(new AsyncCallback(RespCallback), request);
+                            }
                         }
                         else 
                         {
@@ -106,18 +114,15 @@ namespace Box.Backstage.Managers
                 _pendingEventsWebRequest = null;
             }
 
-            if (_recoveryTimer != null)
-            {
-                _recoveryTimer.Close();
-                _recoveryTimer = null;
-            }
+            Interlocked.Exchange(ref _recoveryTimer, null)?.Close();
 
             CancelInProgress = false;
         }
 
         private void StartRecoveryTimer()
         {
-            _recoveryTimer = new System.Timers.Timer(_nextRecoveryTimeInterval);
+            // the interval counts seconds; a timer before this one is stopped
+            Interlocked.Exchange(ref _recoveryTimer, new System.Timers.Timer(_nextRecoveryTimeInterval * 1000))?.Close();
             _recoveryTimer.Elapsed += new ElapsedEventHandler(RecoveryTimer_Elapsed);
             _recoveryTimer.Start();
 
@@ -130,9 +135,12 @@ namespace Box.Backstage.Managers
 
         private void RecoveryTimer_Elapsed(Object sender, ElapsedEventArgs e)
         {
-            _recoveryTimer.Stop();
-            _recoveryTimer = null;
-            SubscribeUnsubscribeForEvents();
+            ((System.Timers.Timer)sender).Close();
+            // a timer that a cancel cleared or a later timer replaced does not subscribe
+            if (Interlocked.CompareExchange(ref _recoveryTimer, null, (System.Timers.Timer)sender) == sender)
+            {
+                SubscribeUnsubscribeForEvents();
+            }
         }
 
         private void GetEvents()
@@ -160,6 +168,11 @@ namespace Box.Backstage.Managers
             catch (WebException ex)
             {
                 Logging.LogException(ex, Logging.GetModuleAndMethodName());
+                // a failed poll, unlike one that a cancel aborted, subscribes again after the recovery interval
+                if (ex.Status != WebExceptionStatus.RequestCanceled)
+                {
+                    ServiceLocator.Instance.GetService<EventsManager>().StartRecoveryTimer();
+                }
             }
         }
 

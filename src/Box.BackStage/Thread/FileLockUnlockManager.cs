@@ -378,8 +378,8 @@ namespace Box.Backstage.Managers
                 _unlockingTimer = new Timer(timerTimeout);
                 _unlockingTimer.Elapsed += (s, e) =>
                                                {
-                                                   _unlockingTimer.Close();
-                                                   _unlockingTimer = null;
+                                                   ((Timer)s).Close();
+                                                   Interlocked.CompareExchange(ref _unlockingTimer, null, (Timer)s);
                                                    unlockingMessage.ShowDialogWithInvoke("Unlocking", currentFile.Name);
 
                                                    if (unlockingMessage.FinalResult() == UnlockingMessageBox.Result.Cancel)
@@ -404,11 +404,7 @@ namespace Box.Backstage.Managers
 
         private void CancelUnlockingTimer()
         {
-            if (_unlockingTimer != null)
-            {
-                _unlockingTimer.Close();
-                _unlockingTimer = null;
-            }
+            Interlocked.Exchange(ref _unlockingTimer, null)?.Close();
         }
 
         /// <summary>

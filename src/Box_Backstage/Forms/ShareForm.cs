@@ -15,8 +15,15 @@ namespace Box.Backstage.Forms
 			UpdateUi();
 
 			AccessLevelComboBox.SelectedIndexChanged += AccessLevelComboBox_SelectedIndexChanged;
-			ShareViewManager.SharedLinkModified += (s, e) => OnShareLinkModified();
-			LoginViewManager.UserLoggedOut += (s, e) => Close();
+			EventHandler sharedLinkModified = (s, e) => OnShareLinkModified();
+			EventHandler userLoggedOut = (s, e) => Close();
+			ShareViewManager.SharedLinkModified += sharedLinkModified;
+			LoginViewManager.UserLoggedOut += userLoggedOut;
+			FormClosed += (s, e) =>
+			{
+				ShareViewManager.SharedLinkModified -= sharedLinkModified;
+				LoginViewManager.UserLoggedOut -= userLoggedOut;
+			};
 			Load += (s, e) => UpdateUi();
 		}
 

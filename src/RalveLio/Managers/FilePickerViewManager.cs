@@ -228,7 +228,7 @@ namespace Box.Backstage.Managers
 
                     // Show API key error message box.
                     var loginExpiredMsgBox = new BoxMessageBox(MessageBoxButtons.OK);
-                    loginExpiredMsgBox.ShowDialogWithInvoke("ErrorDeleting", resource.Name);
+                    loginExpiredMsgBox.ShowDialogWithInvoke("ErrorRenamingLogin");
                 }
                 else if (ex.StatusCode == HttpStatusCode.Conflict)
                 {
@@ -388,12 +388,14 @@ namespace Box.Backstage.Managers
                     CommonFunctions.FireEvent(this, this.FolderFetchCompleted);
                 }
 
-                if (innerException.StatusCode == System.Net.HttpStatusCode.NotFound)
+                else if (innerException.StatusCode == System.Net.HttpStatusCode.NotFound)
                 {
-                    // The folder doesnt exist or was deleted.
+                    // The folder doesnt exist or was deleted: the root is loaded once, by the first of the two requests to fail
+                    bool loadRoot = !skipErrorDialog;
                     ShowFetchingFailedError("ErrorFetchingFiles", ref skipErrorDialog);
 
-                    LoadFolder("0");
+                    if (loadRoot)
+                        LoadFolder("0");
                     if (LastViewedFolderId.Equals(folderId))
                     {
                         LastViewedFolderId = "0";
@@ -419,6 +421,8 @@ namespace Box.Backstage.Managers
         /// <param name="keyword">The search query</param>
         public void Search(string keyword)
         {
+            // the back stack is changed and the view refreshed on the thread that runs the picker
+            SynchronizationContext uiContext = SynchronizationContext.Current;
             ThreadPool.QueueUserWorkItem(_ => 
             {
                 try
@@ -426,18 +430,21 @@ namespace Box.Backstage.Managers
                     var response = ClientService.Search(keyword, null, null, Constants.SearchFields);
                     if (response.StatusCode == HttpStatusCode.OK && response.ResponseObject != null && response.ResponseObject.entries != null)
                     {
-                        // remove the previous search to just have one search result in the back stack
-                        if (BackStack.Count > 0 && LastBackStackItem().Parent == null)
-                        { 
-                            BackStack.RemoveAt(BackStack.Count - 1);
-                        }
-                        BackStack.Add(new BackStackItem { ChildResources = response.ResponseObject.entries, SearchKeyword = keyword });
-                        // Refresh the view.
-                        var handler = this.FolderFetchCompleted;
-                        if (handler != null)
+                        uiContext.Send(state =>
                         {
-                            handler(this, new SearchEventArgs { Keyword = keyword });
-                        }
+                            // remove the previous search to just have one search result in the back stack
+                            if (BackStack.Count > 0 && LastBackStackItem().Parent == null)
+                            { 
+                                BackStack.RemoveAt(BackStack.Count - 1);
+                            }
+                            BackStack.Add(new BackStackItem { ChildResources = response.ResponseObject.entries, SearchKeyword = keyword });
+                            // Refresh the view.
+                            var handler = this.FolderFetchCompleted;
+                            if (handler != null)
+                            {
+                                handler(this, new SearchEventArgs { Keyword = keyword });
+                            }
+                        }, null);
                     }
                 }
                 catch (BoxException ex)

@@ -85,6 +85,7 @@ namespace Box.Backstage.Services
                 catch (Exception ex)
                 {
                     Logging.LogException(ex, Logging.GetModuleAndMethodName());
+                    throw;
                 }
             }
             else

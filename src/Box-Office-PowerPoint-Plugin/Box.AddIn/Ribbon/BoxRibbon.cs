@@ -555,6 +555,7 @@ namespace Box.Backstage.Ribbon
             try
             {
                 Logging.LogDebug("User clicked on copy Shared Link");
+                _clipboardTimer?.Close();
                 _clipboardTimer = new System.Timers.Timer(2000);
                 _clipboardTimer.Elapsed += _clipboardTimer_Elapsed;
                 Clipboard.SetText(GetSharedLink(ribbonControl));
@@ -574,7 +575,7 @@ namespace Box.Backstage.Ribbon
             try
             {
                 _showClipboardConfirmation = false;
-                _clipboardTimer.Enabled = false;
+                ((System.Timers.Timer)sender).Close();
                 CommonFunctions.InvalidateRibbon(_ribbon);
             }
             catch (Exception ex)

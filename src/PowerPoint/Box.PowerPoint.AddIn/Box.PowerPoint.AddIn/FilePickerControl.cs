@@ -251,7 +251,7 @@ namespace Box.Backstage.Controls
             else if (ItemListView.SelectedItems.Count > 0 && !string.IsNullOrWhiteSpace(itemName))
             {
                 // Rename a folder or a file
-                BoxResource selectedResource = ItemListView.SelectedItems[0].Tag as BoxResource;
+                BoxResource selectedResource = ItemListView.Items[e.Item].Tag as BoxResource;
                 if (selectedResource != null)
                 {                    
                     loadingImage.Visible = true;

@@ -107,10 +107,10 @@ namespace Box.Backstage.Services
         /// <param name="user"></param>
         public void LoadDataForUser(BoxUser user, OAuthSession session)
         {
+            GetMutex();
             try
             {
                 _sessionWatcher.EnableRaisingEvents = false;
-                GetMutex();
                 this.CurrentUserId = user.Id;
                 _user = user;
 
@@ -136,10 +136,10 @@ namespace Box.Backstage.Services
 
                 AuthSession = session;
                 SaveCurrentAuthSessionToFile();
-                ReleaseMutex();
             }
             finally
             {
+                ReleaseMutex();
                 _sessionWatcher.EnableRaisingEvents = true;
             }
         }
@@ -311,7 +311,7 @@ namespace Box.Backstage.Services
                     // Checks if shared or collaborated is already there - if so, remove it here. Can't just check == since these objects are different
                     if ((recentsList[i].Recent.Source.Id == recent.Recent.Source.Id) || string.Equals(recentsList[i].FullPath, recent.FullPath, StringComparison.OrdinalIgnoreCase))
                     {
-                        recentsList.RemoveAt(i);
+                        recentsList.RemoveAt(i--);
                     }
                 }
                 if (recentsList.Count >= 20)
@@ -403,8 +403,8 @@ namespace Box.Backstage.Services
                 if (_user != null && _retryReadingSettings) // To prevent using empty login attached to the app
                 {
                     CreateDefaultSettingsAndRecents();
-                    LoadSettings();
                     _retryReadingSettings = false;
+                    LoadSettings();
                 }
                 else
                 {
@@ -443,8 +443,8 @@ namespace Box.Backstage.Services
             var authPath = Path.Combine(this._appDataPath, this.CurrentUserId, "session.xml");
             var encryptedSession = new OAuthSession
                                        {
-                                           AccessToken = Encrypt(AuthSession.AccessToken),
-                                           RefreshToken = Encrypt(AuthSession.RefreshToken),
+                                           AccessToken = Encrypt(AuthSession?.AccessToken),
+                                           RefreshToken = Encrypt(AuthSession?.RefreshToken),
                                        };
             try
             {

@@ -817,6 +817,7 @@ namespace Box.Backstage.Managers
             catch (Exception e)
             {
                 Logging.LogException(e, Logging.GetModuleAndMethodName(1));
+                savePath = null; // nothing was written there
             }
             finally
             {
@@ -883,9 +884,9 @@ namespace Box.Backstage.Managers
                     Logging.LogDebug("Raise Document changed event");
                     CommonFunctions.FireEvent(this, this.DocumentChanged);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // ignored
+                    Logging.LogException(ex, Logging.GetModuleAndMethodName());
                 }
             });
         }

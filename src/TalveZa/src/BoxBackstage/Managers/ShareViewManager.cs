@@ -300,10 +300,10 @@ namespace Box.Backstage.Managers
                 ? string.Empty
                 : "http://content.filebin.example/office-addin";
 
-            var body = string.Format(bodyFormatString, sharedLinkUrl, fileName, LinkAccessString(), footer,
+            var body = string.Format(bodyFormatString, sharedLinkUrl, fileName, SharedLink != null ? LinkAccessString() : string.Empty, footer,
                 getBoxForOfficeLink);
             var subject = string.Format(CommonFunctions.GetString("FileHasBeenSharedWithYou"), fileName);
-            var emailString = string.Format("mailto:?subject={0}&body={1}", subject, body);
+            var emailString = string.Format("mailto:?subject={0}&body={1}", Uri.EscapeDataString(subject), Uri.EscapeDataString(body));
             Process.Start(emailString);
         }
 

@@ -42,7 +42,7 @@ namespace Box.Backstage.Managers
         {
             get
             {
-                return _recentFiles.Where(recent => CommonFunctions.IsSupportedDocumentType(recent.Name)).ToList();
+                lock (_recentFolders) return _recentFiles.Where(recent => CommonFunctions.IsSupportedDocumentType(recent.Name)).ToList();
             }
         }
 
@@ -50,7 +50,7 @@ namespace Box.Backstage.Managers
         {
             get
             {
-                return _recentFolders;
+                lock (_recentFolders) return _recentFolders.ToList();
             }
         }
 
@@ -68,7 +68,7 @@ namespace Box.Backstage.Managers
 
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
-                        BuildRecentFilesAndFolders(response.ResponseObject);
+                        lock (_recentFolders) BuildRecentFilesAndFolders(response.ResponseObject);
 
                         CommonFunctions.FireEvent(this, RecentsRefreshCompleted);
                     }
@@ -89,6 +89,7 @@ namespace Box.Backstage.Managers
                 catch (Exception ex)
                 {
                     Logging.LogException(ex, Logging.GetModuleAndMethodName());
+                    CommonFunctions.FireEvent(this, RecentsRefreshCompleted);
                 }
             });
         }
@@ -99,8 +100,11 @@ namespace Box.Backstage.Managers
 
         private void LoginViewManager_LoginCompleted(object sender, EventArgs e)
         {
-            _recentFiles.Clear();
-            _recentFolders.Clear();
+            lock (_recentFolders)
+            {
+                _recentFiles.Clear();
+                _recentFolders.Clear();
+            }
             FetchRecents();
         }
 
