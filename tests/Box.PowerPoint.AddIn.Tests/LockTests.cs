@@ -111,10 +111,9 @@ namespace Box.PowerPoint.AddIn.Tests
             Put(_bob, id, "null");
             Assert.True(ShowsUnlocked(), "Bob's unlock did not reach the ribbon");
 
-            // the long-poll fails (its connection drops): the add-in subscribes again
-            var dropped = DateTime.UtcNow;
-            DropLongPolls();
-            Assert.True(AddInFixture.WaitFor(() => State().Channels.Any(c => c.UserId == UserId(Alice) && c.CreatedAt > dropped)), "not subscribed after the long-poll failed");
+            // the long-poll fails: the add-in subscribes again
+            var failed = FailNextLongPoll();
+            Assert.True(AddInFixture.WaitFor(() => State().Channels.Any(c => c.UserId == UserId(Alice) && c.CreatedAt > failed)), "not subscribed after the long-poll failed");
             SetLock(_bob, id, null);
             Assert.True(ShowsLocked(LockedTooltip(Bob)), "Bob's lock did not reach the ribbon after the long-poll failed");
             Assert.True(AddInFixture.WaitFor(SubscribedSinceLastEvent), "not subscribed after Bob's second lock");
@@ -332,14 +331,32 @@ namespace Box.PowerPoint.AddIn.Tests
                 .Any(c => c.RemoteEndPoint.Port == _fixture.Service.LongPollPort && c.State == TcpState.Established);
         }
 
-        /// <summary>Drops the long-poll connections, as a network failure does: the service's long-poll listener is closed and opened again.</summary>
-        private void DropLongPolls()
+        /// <summary>
+        /// Makes the add-in's long-poll fail: the service's long-poll listener is closed (which answers the waiting poll) and
+        /// opened again, answering the next poll with a server error and later ones as before. Returns when that poll failed.
+        /// </summary>
+        private DateTime FailNextLongPoll()
         {
             var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var service = _fixture.Service;
             var poll = typeof(BoxService.BoxServer).GetField("poll", flags);
-            ((System.Net.HttpListener)poll.GetValue(_fixture.Service)).Close();
-            var handler = Delegate.CreateDelegate(typeof(Action<System.Net.HttpListenerContext>), _fixture.Service, typeof(BoxService.BoxServer).GetMethod("HandlePoll", flags));
-            poll.SetValue(_fixture.Service, typeof(BoxService.BoxServer).GetMethod("Listen", flags).Invoke(_fixture.Service, new object[] { _fixture.Service.LongPollPort, handler }));
+            var handlePoll = (Action<System.Net.HttpListenerContext>)Delegate.CreateDelegate(typeof(Action<System.Net.HttpListenerContext>), service, typeof(BoxService.BoxServer).GetMethod("HandlePoll", flags));
+            int polls = 0;
+            var failedAt = DateTime.MaxValue;
+            Action<System.Net.HttpListenerContext> failingOnce = context =>
+            {
+                if (Interlocked.Increment(ref polls) > 1)
+                {
+                    handlePoll(context);
+                    return;
+                }
+                failedAt = DateTime.UtcNow;
+                throw new InvalidOperationException("the long-poll server failed");
+            };
+            ((System.Net.HttpListener)poll.GetValue(service)).Close();
+            poll.SetValue(service, typeof(BoxService.BoxServer).GetMethod("Listen", flags).Invoke(service, new object[] { service.LongPollPort, failingOnce }));
+            Assert.True(AddInFixture.WaitFor(() => failedAt != DateTime.MaxValue), "no long-poll came");
+            return failedAt;
         }
 
         private int LogCount(string text)

@@ -116,9 +116,6 @@ namespace Box.PowerPoint.AddIn.Tests
                 _fixture.Service.WebLogin = "carol@example.net";
                 _fixture.Click("SignIn");
 
-                Assert.False(_fixture.SignedIn);
-                Assert.True(File.Exists(SessionFile("carol@example.net")), "no session stored");
-                Assert.Null(StoredToken("carol@example.net"));
                 var free = Task.Run(() =>
                 {
                     using (var mutex = Mutex.OpenExisting("VelbeFenSettingsMutex"))
@@ -132,6 +129,9 @@ namespace Box.PowerPoint.AddIn.Tests
                     }
                 });
                 Assert.True(free.Result, "the settings mutex is still held");
+                Assert.False(_fixture.SignedIn);
+                Assert.True(File.Exists(SessionFile("carol@example.net")), "no session stored");
+                Assert.Null(StoredToken("carol@example.net"));
             }
             finally
             {
