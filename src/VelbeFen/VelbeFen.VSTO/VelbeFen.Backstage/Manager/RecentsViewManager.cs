@@ -19,6 +19,7 @@ namespace Box.Backstage.Managers
 
         HashSet<string> _uniqueRecents;
        
+        // also guards both lists: a refresh or a sign-in changes them on another thread than the ribbon's readers
         private readonly List<BoxResource> _recentFolders = new List<BoxResource>();
         private List<BoxResource> _recentFiles = new List<BoxResource>();
 
@@ -42,7 +43,10 @@ namespace Box.Backstage.Managers
         {
             get
             {
-                lock (_recentFolders) return _recentFiles.Where(recent => CommonFunctions.IsSupportedDocumentType(recent.Name)).ToList();
+                lock (_recentFolders)
+                {
+                    return _recentFiles.Where(recent => CommonFunctions.IsSupportedDocumentType(recent.Name)).ToList();
+                }
             }
         }
 
@@ -50,7 +54,10 @@ namespace Box.Backstage.Managers
         {
             get
             {
-                lock (_recentFolders) return _recentFolders.ToList();
+                lock (_recentFolders)
+                {
+                    return _recentFolders.ToList();
+                }
             }
         }
 
@@ -68,7 +75,10 @@ namespace Box.Backstage.Managers
 
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
-                        lock (_recentFolders) BuildRecentFilesAndFolders(response.ResponseObject);
+                        lock (_recentFolders)
+                        {
+                            BuildRecentFilesAndFolders(response.ResponseObject);
+                        }
 
                         CommonFunctions.FireEvent(this, RecentsRefreshCompleted);
                     }
