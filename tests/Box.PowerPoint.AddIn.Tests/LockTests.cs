@@ -113,7 +113,7 @@ namespace Box.PowerPoint.AddIn.Tests
 
             // the long-poll fails: the add-in subscribes again
             var failed = FailNextLongPoll();
-            Assert.True(AddInFixture.WaitFor(() => State().Channels.Any(c => c.UserId == UserId(Alice) && c.CreatedAt > failed)), "not subscribed after the long-poll failed");
+            Assert.True(AddInFixture.WaitFor(() => SubscribedSince(failed)), "not subscribed after the long-poll failed");
             SetLock(_bob, id, null);
             Assert.True(ShowsLocked(LockedTooltip(Bob)), "Bob's lock did not reach the ribbon after the long-poll failed");
             Assert.True(AddInFixture.WaitFor(SubscribedSinceLastEvent), "not subscribed after Bob's second lock");
@@ -374,11 +374,12 @@ namespace Box.PowerPoint.AddIn.Tests
         /// </summary>
         private bool SubscribedSinceLastEvent()
         {
-            var state = State();
             var alice = UserId(Alice);
-            var last = state.Events.Where(e => e.UserId == alice || e.OwnerId == alice).Max(e => e.CreatedAt);
-            return state.Channels.Any(c => c.UserId == alice && c.CreatedAt > last);
+            return SubscribedSince(State().Events.Where(e => e.UserId == alice || e.OwnerId == alice).Max(e => e.CreatedAt));
         }
+
+        /// <summary>True once the add-in has opened a channel at the service (subscribed to events) after that time (UTC).</summary>
+        private bool SubscribedSince(DateTime time) => State().Channels.Any(c => c.UserId == UserId(Alice) && c.CreatedAt > time);
 
         private string UserId(string login) => _fixture.Service.Accounts.Users.First(u => u.Login == login).Id;
 
